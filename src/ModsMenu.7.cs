@@ -1,0 +1,6 @@
+namespace NomadModManager
+{
+    internal sealed partial class ModsMenu
+    {
+    }
+}

@@ -209,7 +209,7 @@ namespace NomadModManager
                 {
                     // Being hot-loaded counts as loaded now, not as still starting up
                     var starting = m.Dlls.Any(d => _hotLoaded.TryGetValue(d, out var er) && er.Length == 0);
-                    m.State = starting ? ModState.StartedNow : ModState.Loaded;
+                    m.State = starting ? ModState.StartedNow : ModState.Running;
                     // A plugin is still registered but only disabled files remain, so it goes off
                     // at the next start.
                     if (m.Dlls.Count == 0 && m.OffDlls.Count > 0) m.State = ModState.WillDisable;
@@ -242,7 +242,7 @@ namespace NomadModManager
                 // Every DLL was already present at startup. If any of them looks like a plugin,
                 // BepInEx should have started it, so it counts as an error rather than a library.
                 bool probablyPlugins = m.Dlls.Select(GetVerdict).Any(v => v != null && !v.NotAPlugin);
-                m.State = probablyPlugins ? ModState.NotLoadedError : ModState.Library;
+                m.State = probablyPlugins ? ModState.NotLoaded : ModState.Library;
                 m.Note = probablyPlugins ? "BepInEx didn't start it — check BepInEx\\LogOutput.log" : "Support files only";
                 return;
             }
@@ -705,7 +705,7 @@ namespace NomadModManager
         // Take the safe ones out now, and the ones we had to wait with back in
         public void ApplyWaiting()
         {
-            foreach (var m in Mods.Where(x => x.UpdateStaged && (x.State == ModState.Loaded || x.State == ModState.StartedNow)).ToList())
+            foreach (var m in Mods.Where(x => x.UpdateStaged && (x.State == ModState.Running || x.State == ModState.StartedNow)).ToList())
             {
                 if (LiveBlocker(m) != null) continue;
                 var staged = StagedFor(m);

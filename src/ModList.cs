@@ -111,7 +111,7 @@ namespace NomadModManager
     {
         public readonly List<SharedMod> TheyHave = new List<SharedMod>();   // missing from you
         public readonly List<SharedMod> YouHave = new List<SharedMod>();    // missing from them
-        public readonly List<(SharedMod Mine, SharedMod Theirs)> Versions = new List<(SharedMod, SharedMod)>();
+        public readonly List<(SharedMod you, SharedMod them)> Versions = new List<(SharedMod, SharedMod)>();
         public bool Same => TheyHave.Count == 0 && YouHave.Count == 0 && Versions.Count == 0;
 
         public static ModDiff Of(List<SharedMod> mine, List<SharedMod> theirs)

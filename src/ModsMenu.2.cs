@@ -154,11 +154,11 @@ namespace NomadModManager {
             catch { probs = new List<StartupProblem>(); }
 
             // A mod that is running isn't blocked: only its errors and non-blocking notes count.
-            if (m.State == ModState.Loaded || m.State == ModState.StartedNow)
+            if (m.State == ModState.Running || m.State == ModState.StartedNow)
                 probs = probs.Where(p => !p.Blocking || p.Kind == ProblemKind.Error).ToList();
 
             // Conflicts are a note, not a problem: the same game code changed by two mods.
-            if (!m.IsSelf && (m.State == ModState.Loaded || m.State == ModState.StartedNow)) {
+            if (!m.IsSelf && (m.State == ModState.Running || m.State == ModState.StartedNow)) {
                 try {
                     foreach (var (other, files) in Conflicts.For(m, _cat.Mods)) {
                         probs.Add(new StartupProblem {

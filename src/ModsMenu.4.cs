@@ -221,7 +221,7 @@ namespace NomadModManager
             Lbl(new Rect(view.x, view.y, view.width - 290f * _s, 44f * _s), "Your saves are copied before this menu changes mods (once every few minutes, the last 10 kept).", Tint(_wrapSmall, CMuted));
             if (Btn(new Rect(view.xMax - 270f * _s, view.y, 270f * _s, 42f * _s), "Back up my saves now", true))
             {
-                var b = SaveBackups.Create("by hand");
+                var b = SaveBackups.Create("by hand", automatic: false);
                 Toast(b != null ? $"Backed up {b.Files} save file(s)." : "There were no saves to back up.", b != null);
             }
             float y = view.y + 58f * _s;
@@ -451,7 +451,7 @@ namespace NomadModManager
 
         private static void Lbl(Rect r, string text, GUIStyle style) => GUI.Label(r, Lang.T(text), style);
 
-        private bool Btn(Rect r, string text, bool primary, bool selected = false)
+        private bool Btn(Rect r, string text, bool primary = false, bool active = false)
         {
             bool hover = r.Contains(Event.current.mousePosition);
             // The Input System can throw when no device or backend is available, so failure counts
@@ -459,7 +459,7 @@ namespace NomadModManager
             bool pressed = hover && Input_MouseHeld();
             Color bg;
             Color fg;
-            if (primary || selected)
+            if (primary || active)
             {
                 bg = pressed ? CWarn : hover ? CAccentHover : CAccent;
                 fg = CInk;

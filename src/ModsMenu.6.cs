@@ -182,7 +182,7 @@ namespace NomadModManager
             float ny = sc.y;
             Lbl(new Rect(0f, ny, wrapW, descH), info, _wrap); ny += descH + 20f * _s;
             Lbl(new Rect(0f, ny, wrapW, 28f * _s), "Files", Tint(_bold, CAccent)); ny += 40f * _s;
-            SiteEntry em = _cat.SiteEntry(m.Id);
+            ModEntry em = _cat.SiteEntry(m.Id);
             for (int i = 0; i < shown.Count; i++)
             {
                 SiteVersion v = shown[i]; Rect vr = new Rect(0f, ny, wrapW, verH[i]);

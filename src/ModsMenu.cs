@@ -130,8 +130,8 @@ namespace NomadModManager
         GUIStyle _body, _bold, _small, _smallBold, _nav, _h2, _wrap, _wrapSmall, _invisible;
         Texture2D _px;
         Texture2D _shade;
-        readonly List<(Rect box, Rect row, bool on)> _navNow = new List<(Rect, Rect, bool)>();
-        List<(Rect box, Rect row, bool on)> _navLast = new List<(Rect, Rect, bool)>();
+        readonly List<(Rect r, Rect clip, bool clipped)> _navNow = new List<(Rect, Rect, bool)>();
+        List<(Rect r, Rect clip, bool clipped)> _navLast = new List<(Rect, Rect, bool)>();
         CursorLockMode _cursorLock;
         EventSystem _events;
         bool _eventsWas;
@@ -253,9 +253,9 @@ namespace NomadModManager
             if (_hidden != null) { _hidden.alpha = _hiddenAlpha; _hidden = null; }
         }
 
-        public void Toast(string text, bool good)
+        public void Toast(string text, bool ok = true)
         {
-            _toasts.Add((text, good, Time.unscaledTime + 5f));
+            _toasts.Add((text, ok, Time.unscaledTime + 5f));
             // At most four toasts are kept; the oldest is dropped first.
             if (_toasts.Count > 4) _toasts.RemoveAt(0);
         }
@@ -543,7 +543,7 @@ namespace NomadModManager
         }
 
         // It skips anything marked hidden, no matter what it is.
-        void RunSearch(bool more)
+        void RunSearch(bool loadMore = false)
         {
             // Only one search runs at a time. A call made while one is loading is dropped, not
             // queued.
@@ -551,10 +551,10 @@ namespace NomadModManager
             _loading = true;
             _searchedOnce = true;
             _error = null;
-            if (!more) { _results.Clear(); _scrollY = 0f; }
+            if (!loadMore) { _results.Clear(); _scrollY = 0f; }
             // A new search clears the results and counters. A "more" search appends and keeps
             // them.
-            if (!more) { _fetched = 0; _skipped = 0; }
+            if (!loadMore) { _fetched = 0; _skipped = 0; }
 
             // Pages of 100 are asked for, and the offset counts hidden mods too, so none are asked
             // for twice.

@@ -60,7 +60,7 @@ namespace NomadModManager
         }
 
         /// <summary>Copies the current save folder to a new, dated backup. Returns null if there's nothing worth copying.</summary>
-        public static Backup Create(string reason, bool automatic)
+        public static Backup Create(string reason, bool automatic = true, bool announce = false)
         {
             try
             {
@@ -93,6 +93,7 @@ namespace NomadModManager
                 _last = DateTime.Now;
                 if (automatic) Prune();
                 Activity.Add("Backed up your saves (" + reason + ")");
+                if (announce) ModManagerPlugin.I?.Menu?.Toast("Backed up your saves first.");
                 return new Backup { Dir = dir, Reason = reason, Time = now, Size = size, Files = files.Count };
             }
             catch (Exception e) { ModManagerPlugin.Log?.LogWarning("Couldn't back up the saves: " + e.Message); return null; }

@@ -160,7 +160,7 @@ namespace NomadModManager
         public static List<StartupProblem> For(ModEntry m)
         {
             var keys = new HashSet<string> { ModCatalog.NameKey(m.Name) };
-            foreach (var pl in ModSettings.PluginsOf(m)) keys.Add(ModCatalog.NameKey(pl.Plugin));
+            foreach (var pl in ModSettings.PluginsOf(m)) keys.Add(ModCatalog.NameKey(pl.Name));
             var result = new List<StartupProblem>();
             foreach (var k in keys)
                 if (k.Length > 0 && ByName.TryGetValue(k, out var list)) result.AddRange(list);

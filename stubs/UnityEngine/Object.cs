@@ -160,9 +160,10 @@ namespace UnityEngine
 
         internal void Kill()
         {
-            foreach (Transform child in transform.Children.ToList()) child.gameObject.Kill();
+            Transform t = transform;
+            foreach (Transform child in t.Children.ToList()) child.gameObject.Kill();
+            t.parent?.Children.Remove(t);
             foreach (Component c in Components.ToList()) c.Kill();
-            transform.parent?.Children.Remove(transform);
             Gone();
         }
 

@@ -1,1 +1,0 @@
-internal static class Program { static void Main(string[] a) {} }

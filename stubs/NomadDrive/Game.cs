@@ -75,6 +75,8 @@ internal static class Game
             case "type": foreach (char c in arg) Keyboard.current.Type(c); break;
             case "key": KeyPress(arg); break;
             case "scroll":
+                // The wheel turns with the mouse over the middle of the screen, where the menu's pages are.
+                Engine.Mouse = new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f);
                 Engine.Queue(new UnityEngine.Event { type = UnityEngine.EventType.ScrollWheel, mousePosition = Engine.Mouse, delta = new Vector2(0, float.Parse(arg)) });
                 break;
             case "pad": return Pad(arg);
@@ -98,7 +100,7 @@ internal static class Game
         foreach ((string text, Rect r) in Engine.Drawn) Console.WriteLine($"{text.Replace("\n", " / ")}  @{r.x:0},{r.y:0}");
         Console.WriteLine("--- buttons ---");
         foreach (Button b in UnityEngine.Object.FindObjectsOfType<Button>())
-            Console.WriteLine("[" + (b.GetComponentInChildren<TMP_Text>()?.text ?? b.name) + "]");
+            Console.WriteLine("button: " + (b.GetComponentInChildren<TMP_Text>()?.text ?? b.name));
         Console.WriteLine("--- end ---");
     }
 

@@ -102,7 +102,7 @@ namespace UnityEngine
         private static void Record(string text, Rect r)
         {
             Rect a = Abs(r);
-            if (Engine.Drawing != null && !string.IsNullOrEmpty(text) && a.Overlaps(_clip)) Engine.Drawing.Add((text, a));
+            if (Engine.Drawing != null && Event.current.type == EventType.Repaint && !string.IsNullOrEmpty(text) && a.Overlaps(_clip)) Engine.Drawing.Add((text, a));
         }
 
         public static void Label(Rect r, string text, GUIStyle style) => Record(text, r);

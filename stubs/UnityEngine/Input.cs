@@ -28,7 +28,7 @@ namespace UnityEngine.InputSystem
         {
             foreach (ButtonControl b in All)
             {
-                b.wasPressedThisFrame = b.Down && !b.isPressed;
+                b.wasPressedThisFrame = b.Down && (!b.isPressed || b.Tap);
                 b.isPressed = b.Down;
             }
         }

@@ -64,6 +64,14 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
+        /// <summary>Listeners added at run time are not part of a copy, as in Unity.</summary>
+        internal override Component Copy()
+        {
+            var b = (Button)base.Copy();
+            b.onClick = new ButtonClickedEvent();
+            return b;
+        }
+
         /// <summary>A click, as the pointer or a pad's submit gives it.</summary>
         public void Press()
         {

@@ -1,5 +1,5 @@
 // Stand-in for the game executable with BepInEx installed: the start. It sets BepInEx's paths
-// from the game folder, runs the chainloader on BepInEx/plugins, builds the main menu, then runs
+// from the game folder, runs the patchers in BepInEx/patchers, then the chainloader on BepInEx/plugins, builds the main menu, then runs
 // frames in real time and takes typed commands on stdin as its keyboard, mouse and pad (see
 // Help below).
 using System;
@@ -37,6 +37,7 @@ internal static class Game
         Engine.DataPath = Path.Combine(folder, "SaveData");
         Console.WriteLine("Nomad Drive (stand-in) in " + folder);
 
+        BepInEx.Preloader.Core.Patching.AssemblyPatcher.Run();
         UnityChainloader.Start();
         BuildMainMenu();
         _lobby = new GameObject("EOSLobbyManager").AddComponent<EOSLobbyManager>();

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Mono.Cecil;
 using Xunit;
 
 namespace NomadModManager.Tests
@@ -26,8 +28,37 @@ namespace NomadModManager.Tests
         public GameRun(params string[] mods)
         {
             Directory.CreateDirectory(Plugins);
+            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "patchers"));
             File.Copy(Path.Combine(Bin, "NomadModManager.dll"), Path.Combine(Plugins, "NomadModManager.dll"));
+            File.Copy(Path.Combine(Bin, "NomadModManager.Patcher.dll"), Path.Combine(Dir, "BepInEx", "patchers", "NomadModManager.Patcher.dll"));
             foreach (string mod in mods) File.Copy(Path.Combine(Bin, mod + ".dll"), Path.Combine(Plugins, mod + ".dll"));
+        }
+
+        /// <summary>
+        /// A copy of the sample mod under another assembly name, GUID, name and version, written to
+        /// a path under the game folder; hotLoad sets its [AssemblyMetadata("NomadHotLoad", ...)].
+        /// </summary>
+        public string Mod(string rel, string guid, string name, string version, string hotLoad = null)
+        {
+            string path = Path.Combine(Dir, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using var asm = AssemblyDefinition.ReadAssembly(Path.Combine(Bin, "SampleMod.dll"));
+            asm.Name.Name = name.Replace(" ", "");
+            asm.MainModule.Name = asm.Name.Name + ".dll";
+            CustomAttribute plugin = asm.MainModule.Types.First(t => t.Name == "SampleMod").CustomAttributes.First(a => a.AttributeType.Name == "BepInPlugin");
+            TypeReference str = asm.MainModule.TypeSystem.String;
+            plugin.ConstructorArguments[0] = new CustomAttributeArgument(str, guid);
+            plugin.ConstructorArguments[1] = new CustomAttributeArgument(str, name);
+            plugin.ConstructorArguments[2] = new CustomAttributeArgument(str, version);
+            if (hotLoad != null)
+            {
+                var meta = new CustomAttribute(asm.MainModule.ImportReference(typeof(AssemblyMetadataAttribute).GetConstructor(new[] { typeof(string), typeof(string) })));
+                meta.ConstructorArguments.Add(new CustomAttributeArgument(str, "NomadHotLoad"));
+                meta.ConstructorArguments.Add(new CustomAttributeArgument(str, hotLoad));
+                asm.CustomAttributes.Add(meta);
+            }
+            asm.Write(path);
+            return path;
         }
 
         public void Settings(string text)
@@ -45,7 +76,8 @@ namespace NomadModManager.Tests
             _p.OutputDataReceived += (_, e) => { if (e.Data != null) _out.Add(e.Data); };
             _p.BeginOutputReadLine();
             Until(l => l.Contains("Chainloader startup complete"));
-            Send("wait 0.3");
+            // The plugin first looks at the menu a second after it starts.
+            Send("wait 1.2");
             return this;
         }
 
@@ -72,6 +104,25 @@ namespace NomadModManager.Tests
         }
 
         public bool MenuOpen() => Screen().Contains("MOD MANAGER");
+
+        /// <summary>Waits until the log holds the text.</summary>
+        public string LogUntil(string text, int seconds = 20)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; System.Threading.Thread.Sleep(200))
+                if (Log.Contains(text)) return Log;
+            throw new TimeoutException("The log never said: " + text);
+        }
+
+        /// <summary>Waits for the game to end by itself.</summary>
+        public bool Exited(int seconds = 20) => _p.WaitForExit(seconds * 1000);
+
+        /// <summary>Quits the game and starts it again on the same folder.</summary>
+        public GameRun Restart()
+        {
+            Send("quit");
+            Assert.True(Exited());
+            return Start();
+        }
 
         public void Dispose()
         {

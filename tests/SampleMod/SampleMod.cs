@@ -1,9 +1,26 @@
 using BepInEx;
 using BepInEx.Unity.Mono;
+using EvilCore.UI.Shared;
+using HarmonyLib;
+using UnityEngine;
 
-// A small BepInEx 6 mod for the tests' game folders.
+// A small BepInEx 6 mod for the tests' game folders (the tests copy it under other names and
+// GUIDs with Cecil): it patches the game's link button and keeps a helper object in the scene.
 [BepInPlugin("test.samplemod", "Sample Mod", "1.2.0")]
 public class SampleMod : BaseUnityPlugin
 {
-    private void Awake() => Logger.LogInfo("Sample Mod is awake");
+    private void Awake()
+    {
+        new Harmony(Info.Metadata.GUID).CreateClassProcessor(typeof(LinkPatch)).Patch();
+        new GameObject("SampleMod helper").AddComponent<SampleHelper>();
+        Logger.LogInfo("awake");
+    }
+
+    public class SampleHelper : MonoBehaviour { }
+
+    [HarmonyPatch(typeof(ExternalLinkButton), "Open")]
+    public static class LinkPatch
+    {
+        private static void Postfix() => Debug.Log("A sample mod saw a link open.");
+    }
 }

@@ -36,9 +36,10 @@ namespace NomadModManager.Tests
 
         /// <summary>
         /// A copy of the sample mod under another assembly name, GUID, name and version, written to
-        /// a path under the game folder; hotLoad sets its [AssemblyMetadata("NomadHotLoad", ...)].
+        /// a path under the game folder; hotLoad sets its [AssemblyMetadata("NomadHotLoad", ...)],
+        /// patches names the game method its Harmony patch targets, needs adds a hard dependency.
         /// </summary>
-        public string Mod(string rel, string guid, string name, string version, string hotLoad = null)
+        public string Mod(string rel, string guid, string name, string version, string hotLoad = null, string patches = "Open", string needs = null)
         {
             string path = Path.Combine(Dir, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -50,6 +51,14 @@ namespace NomadModManager.Tests
             plugin.ConstructorArguments[0] = new CustomAttributeArgument(str, guid);
             plugin.ConstructorArguments[1] = new CustomAttributeArgument(str, name);
             plugin.ConstructorArguments[2] = new CustomAttributeArgument(str, version);
+            asm.MainModule.GetTypes().First(t => t.Name == "LinkPatch").CustomAttributes[0].ConstructorArguments[1] = new CustomAttributeArgument(str, patches);
+            if (needs != null)
+            {
+                var dep = new CustomAttribute(asm.MainModule.ImportReference(typeof(BepInEx.BepInDependency).GetConstructor(new[] { typeof(string), typeof(BepInEx.BepInDependency.DependencyFlags) })));
+                dep.ConstructorArguments.Add(new CustomAttributeArgument(str, needs));
+                dep.ConstructorArguments.Add(new CustomAttributeArgument(asm.MainModule.ImportReference(typeof(BepInEx.BepInDependency.DependencyFlags)), 1));
+                asm.MainModule.Types.First(t => t.Name == "SampleMod").CustomAttributes.Add(dep);
+            }
             if (hotLoad != null)
             {
                 var meta = new CustomAttribute(asm.MainModule.ImportReference(typeof(AssemblyMetadataAttribute).GetConstructor(new[] { typeof(string), typeof(string) })));

@@ -414,7 +414,7 @@ internal sealed partial class ModsMenu
                 // An available update takes priority, and the row's Update button covers that
                 // case.
                 if (m.UpdateAvailable) return (null, null);
-                return m.NexusId > 0 ? ("Check page", () => Application.OpenURL(Community.Site + "index.php?p=mod&id=" + m.NexusId))
+                return m.NexusId > 0 ? ("Check page", () => Application.OpenURL($"https://www.nexusmods.com/nomaddrive/mods/{m.NexusId}"))
                                      : ("Open log", () => OpenFolder(StartupLog.LogPath));
             default:
                 return (null, null);

@@ -55,7 +55,7 @@ internal static class Game
         {
             Engine.Frame();
             if (Time.realtimeSinceStartup >= waitUntil && Commands.TryTake(out string cmd))
-                waitUntil = Run(cmd.Trim());
+                waitUntil = Run(cmd.TrimStart());
             Thread.Sleep(15);
         }
         Console.WriteLine("Nomad Drive has quit.");
@@ -73,7 +73,7 @@ internal static class Game
             case "screen": Screen(); break;
             case "click": Click(arg); break;
             case "press": Press(arg); break;
-            case "type": foreach (char c in arg) Keyboard.current.Type(c); break;
+            case "type": foreach (char c in cmd.Substring(sp + 1)) Keyboard.current.Type(c); break;
             case "key": KeyPress(arg); break;
             case "scroll":
                 // The wheel turns with the mouse over the middle of the screen, where the menu's pages are.

@@ -19,7 +19,11 @@ namespace UnityEngine
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276 }
+    public enum KeyCode
+    {
+        None = 0, Return = 13, Escape = 27, Space = 32, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+    }
 
     public sealed class GUIContent
     {

@@ -37,9 +37,10 @@ namespace NomadModManager.Tests
         /// <summary>
         /// A copy of the sample mod under another assembly name, GUID, name and version, written to
         /// a path under the game folder; hotLoad sets its [AssemblyMetadata("NomadHotLoad", ...)],
-        /// patches names the game method its Harmony patch targets, needs adds a hard dependency.
+        /// patches names the game method its Harmony patch targets (a prefix rather than a postfix
+        /// with prefix), needs adds a hard dependency.
         /// </summary>
-        public string Mod(string rel, string guid, string name, string version, string hotLoad = null, string patches = "Open", string needs = null)
+        public string Mod(string rel, string guid, string name, string version, string hotLoad = null, string patches = "Open", string needs = null, bool prefix = false)
         {
             string path = Path.Combine(Dir, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -51,7 +52,9 @@ namespace NomadModManager.Tests
             plugin.ConstructorArguments[0] = new CustomAttributeArgument(str, guid);
             plugin.ConstructorArguments[1] = new CustomAttributeArgument(str, name);
             plugin.ConstructorArguments[2] = new CustomAttributeArgument(str, version);
-            asm.MainModule.GetTypes().First(t => t.Name == "LinkPatch").CustomAttributes[0].ConstructorArguments[1] = new CustomAttributeArgument(str, patches);
+            TypeDefinition patch = asm.MainModule.GetTypes().First(t => t.Name == "LinkPatch");
+            patch.CustomAttributes[0].ConstructorArguments[1] = new CustomAttributeArgument(str, patches);
+            if (prefix) patch.Methods.First(m => m.Name == "Postfix").Name = "Prefix";
             if (needs != null)
             {
                 var dep = new CustomAttribute(asm.MainModule.ImportReference(typeof(BepInEx.BepInDependency).GetConstructor(new[] { typeof(string), typeof(BepInEx.BepInDependency.DependencyFlags) })));

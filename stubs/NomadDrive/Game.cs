@@ -35,6 +35,10 @@ internal static class Game
         Directory.CreateDirectory(folder);
         Paths.SetExecutablePath(Path.Combine(folder, "NomadDrive.exe"));
         Engine.DataPath = Path.Combine(folder, "SaveData");
+        // The game's own language setting: NOMAD_LOCALE (e.g. fr), English when unset.
+        string locale = Environment.GetEnvironmentVariable("NOMAD_LOCALE");
+        if (!string.IsNullOrEmpty(locale))
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new UnityEngine.Localization.Locale { Identifier = new UnityEngine.Localization.LocaleIdentifier(locale) };
         Console.WriteLine("Nomad Drive (stand-in) in " + folder);
 
         BepInEx.Preloader.Core.Patching.AssemblyPatcher.Run();
@@ -101,7 +105,10 @@ internal static class Game
         foreach ((string text, Rect r) in Engine.Drawn) Console.WriteLine($"{text.Replace("\n", " / ")}  @{r.x:0},{r.y:0}");
         Console.WriteLine("--- buttons ---");
         foreach (Button b in UnityEngine.Object.FindObjectsOfType<Button>())
-            Console.WriteLine("button: " + (b.GetComponentInChildren<TMP_Text>()?.text ?? b.name));
+        {
+            var art = b.GetComponentsInChildren<Image>().Where(i => i.sprite != null).Select(i => i.sprite.name).ToList();
+            Console.WriteLine("button: " + (b.GetComponentInChildren<TMP_Text>()?.text ?? b.name) + (art.Count > 0 ? "  (" + string.Join(", ", art) + ")" : ""));
+        }
         Console.WriteLine("--- end ---");
     }
 

@@ -79,9 +79,10 @@ namespace NomadModManager.Tests
             File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", "talvotra.nomadmodmanager.cfg"), text);
         }
 
-        public GameRun Start()
+        public GameRun Start(string locale = null)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            if (locale != null) psi.Environment["NOMAD_LOCALE"] = locale;
             psi.ArgumentList.Add(Path.Combine(Bin, "NomadDrive.dll"));
             psi.ArgumentList.Add(Dir);
             _p = Process.Start(psi);

@@ -96,7 +96,7 @@ namespace NomadModManager.Tests
         public void TheCommunityButtonOpensTheWebsite()
         {
             using var game = new GameRun().Start();
-            Assert.Contains("button: Join Modding Community!", game.Screen());
+            Assert.Contains(game.Screen(), l => l.StartsWith("button: Join Modding Community!"));
             game.Send("press Join Modding");
             Assert.Equal("OpenURL: https://mods-community.example/", game.Until(l => l.StartsWith("OpenURL")));
         }

@@ -23,7 +23,7 @@ using UnityEngine.UI;
 
 internal static class Game
 {
-    private const string Help = "commands: screen | click TEXT | press TEXT | type TEXT | key NAME | scroll AMOUNT | pad NAME [SECONDS] | clip [TEXT] | wait SECONDS | pause | resume | lobby join ID NAME [host] | lobby add ID NAME MODS [host] | lobby leave | quit";
+    private const string Help = "commands: screen | click TEXT | press TEXT | type TEXT | key NAME | scroll AMOUNT | pad NAME [SECONDS] | clip [TEXT] | wait SECONDS | pause | resume | lobby join ID NAME [host] | lobby add PUID NAME MODS | lobby leave | lobby | quit";
 
     private static readonly BlockingCollection<string> Commands = new BlockingCollection<string>();
     private static GameObject _canvas, _mainMenu, _pauseMenu;
@@ -92,7 +92,7 @@ internal static class Game
             case "wait": return Time.realtimeSinceStartup + float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture);
             case "pause": Pause(true); break;
             case "resume": Pause(false); break;
-            case "lobby": Lobby(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries)); break;
+            case "lobby": Lobby(arg); break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine(Help); break;
         }
@@ -173,18 +173,22 @@ internal static class Game
         _pauseMenu?.SetActive(open);
     }
 
-    private static void Lobby(string[] a)
+    private static void Lobby(string arg)
     {
-        if (a.Length >= 3 && a[0] == "join") _lobby.Join(a[1], "me-" + Environment.ProcessId, a[2], a.Contains("host"));
+        string[] a = arg.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+        if (a.Length >= 3 && a[0] == "join") _lobby.Join(a[1], "me-" + Environment.ProcessId, a[2], a.Length > 3 && a[3] == "host");
         else if (a.Length >= 4 && a[0] == "add")
         {
             string mods = a[3];
             var attrs = new Dictionary<string, string>();
             for (int i = 0; i * 900 < mods.Length; i++) attrs["nmm_mods" + i] = mods.Substring(i * 900, Math.Min(900, mods.Length - i * 900));
-            EOSLobbyManager.AddPlayer(_lobbyId(), a[1], a[2], attrs, a.Contains("host"));
+            EOSLobbyManager.AddPlayer(_lobbyId(), a[1], a[2], attrs);
         }
         else if (a.Length >= 1 && a[0] == "leave") _lobby.Leave();
-        else Console.WriteLine("lobby join ID NAME [host] | lobby add PUID NAME MODS [host] | lobby leave");
+        else if (a.Length == 0 && _lobbyId() != null)
+            foreach (var (id, attrs) in EOSLobbyManager.Members(_lobbyId()))
+                Console.WriteLine("member " + id + ": " + string.Join("; ", attrs.Select(kv => kv.Key + "=" + kv.Value)));
+        else Console.WriteLine("lobby join ID NAME [host] | lobby add PUID NAME MODS | lobby leave | lobby");
     }
 
     private static string _lobbyId() => ((IEOSLobbyManager)_lobby).CurrentLobbyId;

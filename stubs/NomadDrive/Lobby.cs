@@ -173,13 +173,15 @@ namespace EvilCore.Networking
         }
 
         /// <summary>Another player in the lobby, with the member attributes they share.</summary>
-        internal static void AddPlayer(string lobbyId, string puid, string name, Dictionary<string, string> attributes, bool host)
+        internal static void AddPlayer(string lobbyId, string puid, string name, Dictionary<string, string> attributes)
         {
             LobbyState lobby = LobbyInterface.Lobbies[lobbyId];
             AddMember(lobby, puid, name);
             foreach (var kv in attributes) lobby.Members.Last().Attributes[kv.Key] = kv.Value;
-            if (host) lobby.Attributes["host_puid"] = puid;
         }
+
+        internal static IEnumerable<(string Id, Dictionary<string, string> Attributes)> Members(string lobbyId) =>
+            LobbyInterface.Lobbies[lobbyId].Members.Select(m => (m.Id.ToString(), m.Attributes));
 
         private static ProductUserId AddMember(LobbyState lobby, string puid, string name)
         {

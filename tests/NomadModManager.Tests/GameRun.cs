@@ -73,6 +73,18 @@ namespace NomadModManager.Tests
             return path;
         }
 
+        /// <summary>The downloader stand-in, placed as a Store install (a WindowsApps folder) whose version the plugin reads from downloader-version.txt.</summary>
+        public string Downloader(string version)
+        {
+            string exe = Path.Combine(Dir, "WindowsApps", "NomadModDownloader.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            File.Copy(Path.Combine(Bin, "NomadModDownloader.exe"), exe);
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "NomadModManager"));
+            File.WriteAllText(Path.Combine(Dir, "BepInEx", "NomadModManager", "downloader-version.txt"), version);
+            return Path.Combine(Dir, "WindowsApps", "downloader-calls.txt");
+        }
+
         public void Settings(string text)
         {
             Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));

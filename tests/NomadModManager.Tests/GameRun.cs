@@ -41,8 +41,10 @@ namespace NomadModManager.Tests
         /// with prefix), needs adds a hard dependency.
         /// </summary>
         public string Mod(string rel, string guid, string name, string version, string hotLoad = null, string patches = "Open", string needs = null, bool prefix = false)
+            => MakeMod(Path.Combine(Dir, rel), guid, name, version, hotLoad, patches, needs, prefix);
+
+        public static string MakeMod(string path, string guid, string name, string version, string hotLoad = null, string patches = "Open", string needs = null, bool prefix = false)
         {
-            string path = Path.Combine(Dir, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using var asm = AssemblyDefinition.ReadAssembly(Path.Combine(Bin, "SampleMod.dll"));
             asm.Name.Name = name.Replace(" ", "");
@@ -88,13 +90,25 @@ namespace NomadModManager.Tests
         public void Settings(string text)
         {
             Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", "talvotra.nomadmodmanager.cfg"), text);
+            File.AppendAllText(Path.Combine(Dir, "BepInEx", "config", "talvotra.nomadmodmanager.cfg"), text);
+        }
+
+        /// <summary>The game's environment: NOMAD_WEB, LOCALAPPDATA, XDG_CONFIG_HOME...</summary>
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+
+        /// <summary>Online through the web stand-in: the fixed hosts and the Website setting point at it.</summary>
+        public GameRun Online(WebRun web)
+        {
+            Env["NOMAD_WEB"] = web.Url.TrimEnd('/');
+            Settings("[Community]\nWebsite = " + web.Url + "\n");
+            return this;
         }
 
         public GameRun Start(string locale = null)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             if (locale != null) psi.Environment["NOMAD_LOCALE"] = locale;
+            foreach (var kv in Env) psi.Environment[kv.Key] = kv.Value;
             psi.ArgumentList.Add(Path.Combine(Bin, "NomadDrive.dll"));
             psi.ArgumentList.Add(Dir);
             _p = Process.Start(psi);

@@ -27,7 +27,7 @@ namespace NomadModManager.Tests
         public static JObject SiteMod(int id, string name, string guid, string category, params (int id, string version)[] versions)
         {
             var list = new JArray();
-            foreach (var (vid, version) in versions) list.Add(new JObject { ["id"] = vid, ["version"] = version, ["file"] = name.Replace(" ", "") + "-" + version + ".dll", ["created"] = 1760000000 + vid });
+            foreach (var (vid, version) in versions) list.Add(new JObject { ["id"] = vid, ["version"] = version, ["file"] = version + "/" + name.Replace(" ", "") + ".dll", ["created"] = 1760000000 + vid });
             return new JObject
             {
                 ["id"] = id, ["name"] = name, ["author"] = "Talvo", ["category"] = category, ["summary"] = "About " + name, ["guid"] = guid,

@@ -147,9 +147,15 @@ namespace NomadModManager.Tests
         /// <summary>Waits until the log holds the text.</summary>
         public string LogUntil(string text, int seconds = 20)
         {
-            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; System.Threading.Thread.Sleep(200))
-                if (Log.Contains(text)) return Log;
-            throw new TimeoutException("The log never said: " + text);
+            Eventually(() => Log.Contains(text), seconds);
+            return Log;
+        }
+
+        /// <summary>Waits until the condition holds.</summary>
+        public static void Eventually(Func<bool> ok, int seconds = 20)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); !ok(); System.Threading.Thread.Sleep(200))
+                if (DateTime.UtcNow > end) throw new TimeoutException("It never happened.");
         }
 
         /// <summary>Waits for the game to end by itself.</summary>

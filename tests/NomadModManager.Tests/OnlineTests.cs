@@ -140,5 +140,164 @@ namespace NomadModManager.Tests
                 Assert.Contains("\"VersionId\": 22", File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "community.json")));
             }
         }
+
+        [Fact]
+        public void SigningInPairsTheGameAndTheAccountEndorsesAndSyncsSubscriptions()
+        {
+            JObject sample = WebRun.SiteMod(1, "Sample Mod", "test.samplemod", "Gameplay", (11, "1.0.0"));
+            JObject other = WebRun.SiteMod(2, "Other Mod", "test.other", "Gameplay", (21, "1.0.0"));
+            JObject site = Catalog(sample, other);
+            site["account"]["notifications"] = 3;
+            site["subscriptions"] = new JArray(2);
+            var (web, game) = Online(site);
+            using (web) using (game)
+            {
+                game.Start();
+                game.Send("press Mods");
+                game.Send("wait 1");
+                game.Send("click Sign in");
+                string pair = game.Until(l => l.StartsWith("OpenURL: ")).Substring("OpenURL: ".Length);
+                Assert.StartsWith(web.Url + "index.php?p=pair&code=", pair);
+                using (var browser = new HttpClient()) Assert.Contains("Connected as Wanderer", browser.GetStringAsync(pair).Result);
+                game.Send("wait 4");
+                Assert.Contains("Signed in as “Wanderer”. Mods you install here now count as yours, and the site tells you when they update.", game.Screen());
+
+                game.Send("click Upload a mod");
+                Assert.Equal("OpenURL: " + web.Url + "index.php?p=login&next=%2Fupload", game.Until(l => l.StartsWith("OpenURL")));
+                game.Send("click Sample Mod");
+                game.Send("wait 1");
+                game.Send("click Endorse");
+                game.Send("wait 1");
+                Assert.Contains("Endorsed Sample Mod. Thanks — it helps the author!", game.Screen());
+
+                game.Send("click ‹  Back to mods");
+                game.Send("click Refresh");
+                GameRun.Eventually(() => File.Exists(Path.Combine(game.Plugins, "Other Mod", "OtherMod.dll")));
+
+                site["subscriptions"] = new JArray();
+                web.Write("site.json", site);
+                game.Restart();
+                game.Send("press Mods");
+                GameRun.Eventually(() => !File.Exists(Path.Combine(game.Plugins, "Other Mod", "OtherMod.dll")));
+                Assert.Contains("Removed Other Mod (unsubscribed on 127.0.0.1)", File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "activity.log")));
+            }
+        }
+
+        private static JObject NexusMod(int id, string name, int downloads, params JObject[] files) => new JObject
+        {
+            ["modId"] = id, ["name"] = name, ["summary"] = "About " + name, ["version"] = "2.0.0", ["author"] = "signmaker", ["downloads"] = downloads,
+            ["endorsements"] = id, ["createdAt"] = $"2026-01-{id % 28 + 1:00}T10:00:00Z", ["updatedAt"] = $"2026-11-{id % 28 + 1:00}T10:00:00Z",
+            ["thumb"] = "img/sample.png", ["files"] = new JArray(files.Length > 0 ? files : new[] { NexusFile(id * 10, "2.0.0", "MAIN", "zip") }),
+        };
+
+        private static JObject NexusFile(int id, string version, string category, string ext) => new JObject
+        {
+            ["fileId"] = id, ["name"] = "Main file", ["version"] = version, ["category"] = category, ["date"] = 1760000000 + id, ["sizeInBytes"] = 20480,
+            ["primary"] = category == "MAIN", ["detectedFileExtension"] = ext,
+        };
+
+        [Fact]
+        public void NexusModsAreFoundAndHandedToTheDownloader()
+        {
+            var mods = Enumerable.Range(1, 104).Select(i => NexusMod(200 + i, $"Filler {i:000}", 10 + i)).ToList();
+            JObject signs = NexusMod(101, "Road Signs", 5000, NexusFile(1001, "2.0.0", "MAIN", "zip"), NexusFile(1000, "1.0.0", "OLD_VERSION", "zip"));
+            signs["requirements"] = new JArray(new JObject { ["modId"] = 102, ["modName"] = "Sign Kit", ["notes"] = "needed" });
+            mods.Add(signs);
+            mods.Add(NexusMod(102, "Sign Kit", 4000));
+            mods.Add(NexusMod(103, "Save Editor", 3000, NexusFile(1201, "1.0.0", "MAIN", "exe")));
+            var (web, game) = Online(Catalog(), new JObject { ["mods"] = new JArray(mods) });
+            using (web) using (game)
+            {
+                string calls = game.Downloader("2.7.2");
+                File.WriteAllText(Path.Combine(game.Dir, "BepInEx", "LogOutput.log"),
+                    "[Error  :   BepInEx] Error loading [Old Mod 1.0.0]: System.MissingMethodException: Method not found: void UnityEngine.GUI.Strange()\n");
+                game.Start();
+                game.Send("press Mods");
+                game.Send("click Nexus mods");
+                game.Send("wait 1.5");
+                game.Send("click Downloads");
+                game.Send("wait 1.5");
+                var screen = game.Screen();
+                Assert.Contains("106 Nomad Drive mods on Nexus Mods · installed through Nomad Mod Downloader", screen);
+                Assert.Equal("Road Signs", screen.First(l => l == "Road Signs" || l.StartsWith("Filler")));
+                Assert.DoesNotContain("Save Editor", screen);
+                game.Send("scroll 20000");
+                game.Send("click Load more");
+                game.Send("wait 1.5");
+                game.Send("scroll 20000");
+                Assert.Contains("Filler 001", game.Screen());
+
+                game.Send("type Road");
+                game.Send("key Enter");
+                game.Send("wait 1.5");
+                game.Send("click Road Signs");
+                game.Send("wait 1.5");
+                var page = game.Screen();
+                Assert.Contains("Sign Kit", page);
+                game.Send("click Install with requirements");
+                game.Send("click Install this one");
+                game.Send("click Endorse");
+                game.Send("wait 0.5");
+                game.Send("click ‹  Back to mods");
+                game.Send("click Installed (");
+                game.Send("click Open Check BepInEx");
+                game.Send("wait 0.5");
+                game.Screen();
+                GameRun.Eventually(() => File.Exists(calls) && File.ReadAllLines(calls).Length == 4);
+                Assert.Equal(new[] { "--game-install 102,101", "--game-install 101:1001", "--game-endorse 101", "--game-check" }, File.ReadAllLines(calls));
+            }
+        }
+
+        [Fact]
+        public void WithoutTheDownloaderGetFromGitHubFetchesAndRegistersIt()
+        {
+            var (web, game) = Online(Catalog(), new JObject { ["mods"] = new JArray(NexusMod(101, "Road Signs", 5000)) });
+            using (web) using (game)
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "NomadModDownloader.exe"), Path.Combine(web.Data, "files", "NomadModDownloader.exe"));
+                web.Write("github.json", new JObject { ["tag_name"] = "v2.7.2", ["assets"] = new JArray(new JObject { ["name"] = "NomadModDownloader.exe", ["file"] = "NomadModDownloader.exe" }) });
+                game.Env["LOCALAPPDATA"] = Path.Combine(game.Dir, "AppData");
+                game.Start();
+                game.Send("press Mods");
+                game.Send("click Nexus mods");
+                game.Send("wait 1");
+                game.Send("click Get from GitHub");
+                string exe = Path.Combine(game.Dir, "AppData", "Programs", "NomadModDownloader", "NomadModDownloader.exe");
+                GameRun.Eventually(() => File.Exists(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "downloader.txt")));
+                Assert.Equal(exe, File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "downloader.txt")));
+                Assert.Equal(File.ReadAllText(Path.Combine(web.Data, "files", "NomadModDownloader.exe")), File.ReadAllText(exe));
+                Assert.Contains("Downloaded Nomad Mod Downloader 2.7.2 from GitHub to " + exe, game.Log);
+            }
+        }
+
+        [Fact]
+        public void TheUpdateCheckMarksModsWithNewerVersionsAndCountsThemOnTheButton()
+        {
+            JObject sample = WebRun.SiteMod(1, "Sample Mod", "test.samplemod", "Gameplay", (11, "1.0.0"), (12, "1.1.0"));
+            var (web, game) = Online(Catalog(sample), new JObject { ["mods"] = new JArray(NexusMod(101, "Road Signs", 5000)) });
+            using (web) using (game)
+            {
+                game.Mod("BepInEx/plugins/Sample Mod/SampleMod.dll", "test.samplemod", "Sample Mod", "1.0.0");
+                game.Mod("BepInEx/plugins/RoadSigns.dll", "test.roadsigns", "Road Signs", "1.0.0");
+                Directory.CreateDirectory(Path.Combine(game.Dir, "BepInEx", "NomadModManager"));
+                File.WriteAllText(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "community.json"), new JObject { ["Mods"] = new JArray(new JObject
+                    { ["Id"] = 1, ["VersionId"] = 11, ["Name"] = "Sample Mod", ["Author"] = "Talvo", ["Version"] = "1.0.0", ["Files"] = new JArray("BepInEx/plugins/Sample Mod/SampleMod.dll") }) }.ToString());
+                string config = Path.Combine(game.Dir, "config-home");
+                Directory.CreateDirectory(Path.Combine(config, "NomadModDownloader"));
+                File.WriteAllText(Path.Combine(config, "NomadModDownloader", "installed.json"), new JObject { ["Mods"] = new JArray(new JObject
+                    { ["ModId"] = 101, ["Version"] = "1.0.0", ["Files"] = new JArray("BepInEx/plugins/RoadSigns.dll") }) }.ToString());
+                game.Env["XDG_CONFIG_HOME"] = config;
+                game.Start();
+                var screen = game.Screen();
+                GameRun.Eventually(() => (screen = game.Screen()).Contains("button: MODS (2)"), 30);
+                Assert.Contains("1 mod update(s) on 127.0.0.1.", screen);
+                game.Send("press Mods");
+                game.Send("click Installed (");
+                screen = game.Screen();
+                Assert.Contains("·  Gameplay  ·  v1.1.0 on 127.0.0.1", screen);
+                Assert.Contains(screen, l => l.Contains("v2.0.0 on Nexus"));
+                Assert.Contains("Update all (2)", screen);
+            }
+        }
     }
 }

@@ -2,9 +2,10 @@
 // plugin calls it, file downloads, the browser's account pairing page), Nexus Mods' GraphQL API,
 // GitHub's latest-release API and downloads, and the pictures they link to. Every answer is
 // computed from the data folder (site.json, nexus.json, github.json, files/, pictures) and the
-// request. Sign-in is a plain stand-in: whoever opens the pair page is signed in as site.json's
-// account. The game reaches the fixed hosts through NOMAD_WEB (see UnityWebRequest's stand-in):
-// a request for https://HOST/PATH arrives here as /HOST/PATH.
+// request; a version's sha256 is the one site.json stores for it, else that of its file. Sign-in
+// is a plain stand-in: whoever opens the pair page is signed in as site.json's account. The game
+// reaches the fixed hosts through NOMAD_WEB (see UnityWebRequest's stand-in): a request for
+// https://HOST/PATH arrives here as /HOST/PATH.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -148,7 +149,7 @@ internal static class WebStandIn
                     {
                         ["id"] = v["id"], ["version"] = v["version"], ["changelog"] = (string)v["changelog"] ?? "", ["file"] = v["file"],
                         ["created"] = (long?)v["created"] ?? 0, ["size"] = has ? new FileInfo(file).Length : 0,
-                        ["sha256"] = has ? Convert.ToHexString(SHA256.HashData(System.IO.File.ReadAllBytes(file))).ToLowerInvariant() : "",
+                        ["sha256"] = (string)v["sha256"] ?? (has ? Convert.ToHexString(SHA256.HashData(System.IO.File.ReadAllBytes(file))).ToLowerInvariant() : ""),
                         ["download"] = site + "index.php?p=file&id=" + v["id"],
                     };
                 }));

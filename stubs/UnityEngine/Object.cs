@@ -74,8 +74,6 @@ namespace UnityEngine
             copy.AwakeTree();
             return original is GameObject ? (T)(Object)copy : (T)map[original];
         }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
     }
 
     public sealed class GameObject : Object

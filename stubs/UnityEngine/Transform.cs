@@ -15,7 +15,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
 
         public Vector3 lossyScale
         {

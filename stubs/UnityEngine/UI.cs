@@ -80,7 +80,6 @@ namespace UnityEngine.UI
     }
 
     public abstract class LayoutGroup : UIBehaviour { }
-    public class VerticalLayoutGroup : LayoutGroup { }
 }
 
 namespace TMPro

@@ -144,6 +144,28 @@ namespace NomadModManager.Tests
 
         public bool MenuOpen() => Screen().Contains("MOD MANAGER");
 
+        /// <summary>Opens the Mods menu on Installed, filtered by what is typed.</summary>
+        public void Installed(string filter = "")
+        {
+            Send("press Mods");
+            Send("click Installed");
+            if (filter.Length > 0) Send("type " + filter);
+        }
+
+        /// <summary>
+        /// A game folder for tests inside this process: BepInEx's paths point at it and the
+        /// chainloader has started, with no plugin in the folder.
+        /// </summary>
+        public static GameRun InThisProcess()
+        {
+            var game = new GameRun();
+            BepInEx.Paths.SetExecutablePath(Path.Combine(game.Dir, "NomadDrive.exe"));
+            File.Delete(Path.Combine(game.Plugins, "NomadModManager.dll"));
+            if (BepInEx.Unity.Mono.Bootstrap.UnityChainloader.Instance == null) BepInEx.Unity.Mono.Bootstrap.UnityChainloader.Start();
+            ModManagerPlugin.Log ??= BepInEx.Logging.Logger.CreateLogSource("Nomad Mod Manager");
+            return game;
+        }
+
         /// <summary>Waits until the log holds the text.</summary>
         public string LogUntil(string text, int seconds = 20)
         {

@@ -16,15 +16,7 @@ namespace NomadModManager.Tests
     {
         private sealed class Host : MonoBehaviour { }
 
-        private readonly GameRun _game = new GameRun();
-
-        public OnlineRuleTests()
-        {
-            Paths.SetExecutablePath(Path.Combine(_game.Dir, "NomadDrive.exe"));
-            File.Delete(Path.Combine(_game.Plugins, "NomadModManager.dll"));
-            if (UnityChainloader.Instance == null) UnityChainloader.Start();
-            ModManagerPlugin.Log ??= BepInEx.Logging.Logger.CreateLogSource("Nomad Mod Manager");
-        }
+        private readonly GameRun _game = GameRun.InThisProcess();
 
         public void Dispose() => _game.Dispose();
 

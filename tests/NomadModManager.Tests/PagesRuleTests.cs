@@ -14,14 +14,7 @@ namespace NomadModManager.Tests
     /// <summary>The rules under the pages: .cfg parsing and writing, the log's problems, clashes, profiles, backups.</summary>
     public class PagesRuleTests : IDisposable
     {
-        private readonly GameRun _game = new GameRun();
-
-        public PagesRuleTests()
-        {
-            Paths.SetExecutablePath(Path.Combine(_game.Dir, "NomadDrive.exe"));
-            File.Delete(Path.Combine(_game.Plugins, "NomadModManager.dll"));
-            if (UnityChainloader.Instance == null) UnityChainloader.Start();
-        }
+        private readonly GameRun _game = GameRun.InThisProcess();
 
         public void Dispose() => _game.Dispose();
 

@@ -7,20 +7,13 @@ namespace NomadModManager.Tests
     /// <summary>A mod's settings, startup problems, conflicts, profiles, activity and save backups, from the start.</summary>
     public class PagesTests
     {
-        private static void Installed(GameRun game, string filter = "")
-        {
-            game.Send("press Mods");
-            game.Send("click Installed");
-            if (filter.Length > 0) game.Send("type " + filter);
-        }
-
         private static string Cfg(GameRun game, string guid) => File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "config", guid + ".cfg"));
 
         [Fact]
         public void ARunningModsSettingsChangeItsLiveConfig()
         {
             using var game = new GameRun("SampleMod").Start();
-            Installed(game);
+            game.Installed();
             game.Send("click Settings");
             var screen = game.Screen();
             foreach (string s in new[] { "General", "Enabled", "Mode", "Numbers", "Speed", "Text", "Greeting", "Changes are saved and used right away (some mods only read them when a game loads)." })
@@ -57,7 +50,7 @@ namespace NomadModManager.Tests
                 "[Keys]\n\n## Opens it.\n# Setting type: KeyboardShortcut\n# Default value: None\nOpen = None\n\n" +
                 "## How far.\n# Setting type: Int32\n# Default value: 3\n# Acceptable value range: From 1 to 9\nReach = 3\n");
             game.Start();
-            Installed(game);
+            game.Installed();
             game.Send("click Settings");
             Assert.Contains("Changes are saved to the mod's config file and used the next time the mod starts.", game.Screen());
             game.Send("click On");
@@ -82,7 +75,7 @@ namespace NomadModManager.Tests
             game.Mod("BepInEx/plugins/Twin2/Twin.dll", "test.twin", "Twin Mod", "2.0.0");
             game.Start();
             Assert.Contains("Could not load [Needy Mod 1.0.0] because it has missing dependencies: test.missing", game.Log);
-            Installed(game);
+            game.Installed();
             var screen = game.Screen();
             Assert.Contains("Didn't start: Needs Missing", screen);
             Assert.Contains("Didn't start: Another copy is newer", screen);
@@ -102,7 +95,7 @@ namespace NomadModManager.Tests
             game.Mod("BepInEx/plugins/Alpha.dll", "test.alpha", "Alpha Mod", "1.0.0", prefix: true);
             game.Mod("BepInEx/plugins/Beta.dll", "test.beta", "Beta Mod", "1.0.0", prefix: true);
             game.Start();
-            Installed(game);
+            game.Installed();
             var screen = game.Screen();
             Assert.Contains("·  Miscellaneous  ·  Changes the same game code as Beta Mod", screen);
             Assert.Contains("·  Miscellaneous  ·  Changes the same game code as Alpha Mod", screen);
@@ -141,7 +134,7 @@ namespace NomadModManager.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(save));
             File.WriteAllText(save, "day 1");
             game.Start();
-            Installed(game, "Sample");
+            game.Installed("Sample");
             game.Send("click Disable");
             game.Send("click Activity");
             var happened = game.Screen();

@@ -29,6 +29,7 @@ namespace NomadModManager.Tests
             Assert.Contains("# Default value: None", cfg);
             Assert.Contains("## Optional key that opens the Mods menu anywhere", cfg);
             Assert.Contains("Nomad Mod Manager loaded", File.ReadAllText(Path.Combine(game, "BepInEx", "LogOutput.log")));
+            Directory.Delete(game, true);
         }
     }
 }

@@ -11,13 +11,7 @@ namespace NomadModManager.Tests
     /// <summary>The rules under switching: HotLoader's verdicts, LiveBlocker's reasons, Pending's paths and order.</summary>
     public class SwitchRuleTests : IDisposable
     {
-        private readonly GameRun _game = new GameRun();
-
-        public SwitchRuleTests()
-        {
-            Paths.SetExecutablePath(Path.Combine(_game.Dir, "NomadDrive.exe"));
-            if (UnityChainloader.Instance == null) UnityChainloader.Start();
-        }
+        private readonly GameRun _game = GameRun.InThisProcess();
 
         public void Dispose() => _game.Dispose();
 

@@ -6,18 +6,11 @@ namespace NomadModManager.Tests
     /// <summary>Switching, removing and starting mods without a restart, and what waits for the next start.</summary>
     public class SwitchTests
     {
-        private static void Installed(GameRun game, string filter = "")
-        {
-            game.Send("press Mods");
-            game.Send("click Installed");
-            if (filter.Length > 0) game.Send("type " + filter);
-        }
-
         [Fact]
         public void ARunningModSwitchesOffAndOnWithoutARestart()
         {
             using var game = new GameRun("SampleMod").Start();
-            Installed(game);
+            game.Installed();
             game.Send("click Disable");
             var screen = game.Screen();
             Assert.Contains("Disabled", screen);
@@ -36,7 +29,7 @@ namespace NomadModManager.Tests
             using var game = new GameRun("SampleMod");
             game.Mod("BepInEx/plugins/Stubborn.dll", "test.stubborn", "Stubborn Mod", "1.0.0", hotLoad: "false");
             game.Start();
-            Installed(game, "Sample");
+            game.Installed("Sample");
             game.Send("click Remove");
             Assert.Contains("Sure?", game.Screen());
             game.Send("click Sure?");
@@ -68,7 +61,7 @@ namespace NomadModManager.Tests
             game.Start();
             game.Mod("BepInEx/plugins/Late.dll", "test.late", "Late Mod", "1.0.0");
             game.Send("wait 4");
-            Installed(game);
+            game.Installed();
             Assert.Contains("Ready to start", game.Screen());
             Assert.DoesNotContain("Late Mod", game.Log);
             game.Send("click Start now");
@@ -81,7 +74,7 @@ namespace NomadModManager.Tests
             using var game = new GameRun("SampleMod").Start();
             game.Send("pause");
             game.Send("wait 0.3");
-            Installed(game);
+            game.Installed();
             game.Send("click Disable");
             Assert.Contains("Turns off on Reload", game.Screen());
             game.Send("click Changes");
@@ -99,7 +92,7 @@ namespace NomadModManager.Tests
             game.Mod("BepInEx/plugins/Stubborn.dll", "test.stubborn", "Stubborn Mod", "1.0.0", hotLoad: "false");
             game.Mod("BepInEx/plugins/Later.dll", "test.later", "Later Mod", "1.0.0", hotLoad: "false");
             game.Start();
-            Installed(game, "Stubborn");
+            game.Installed("Stubborn");
             game.Send("click Disable");
             Assert.Contains("Disables on restart", game.Screen());
             game.Mod("BepInEx/plugins/Later.dll.nmm-new", "test.later", "Later Mod", "2.0.0", hotLoad: "false");
@@ -108,7 +101,7 @@ namespace NomadModManager.Tests
             string log = game.Log;
             Assert.Contains("Disabled BepInEx/plugins/Stubborn.dll", log);
             Assert.Contains("Updated Later.dll", log);
-            Installed(game);
+            game.Installed();
             var screen = game.Screen();
             Assert.Contains("Disabled", screen);
             Assert.Contains("v2.0.0", screen);
@@ -129,7 +122,7 @@ namespace NomadModManager.Tests
             using var game = new GameRun();
             game.Mod("BepInEx/plugins/Stubborn.dll", "test.stubborn", "Stubborn Mod", "1.0.0", hotLoad: "false");
             game.Start();
-            Installed(game);
+            game.Installed();
             game.Send("click Disable");
             game.Send("click Restart game");
             Assert.True(game.Exited());

@@ -60,7 +60,7 @@ namespace NomadModManager.Tests
         [Fact]
         public void ThePadOpensTheMenuMovesThroughItAndScrolls()
         {
-            using var game = new GameRun();
+            using var game = new GameRun("SampleMod");
             game.Settings("[Controls]\nHoldViewToOpen = true\n");
             string log = Path.Combine(game.Dir, "BepInEx", "NomadModManager", "activity.log");
             Directory.CreateDirectory(Path.GetDirectoryName(log));
@@ -78,6 +78,9 @@ namespace NomadModManager.Tests
             game.Send("wait 0.2");
             game.Screen();
             Assert.Contains("StartNewModsAutomatically = false", game.Config);
+            game.Send("pad down");
+            game.Send("pad south");
+            Assert.Contains("Sample Mod is off — no restart needed.", game.Screen());
 
             game.Send("pad lb");
             game.Send("pad lb");

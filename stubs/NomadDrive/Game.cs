@@ -182,16 +182,16 @@ internal static class Game
             string mods = a[3];
             var attrs = new Dictionary<string, string>();
             for (int i = 0; i * 900 < mods.Length; i++) attrs["nmm_mods" + i] = mods.Substring(i * 900, Math.Min(900, mods.Length - i * 900));
-            EOSLobbyManager.AddPlayer(_lobbyId(), a[1], a[2], attrs);
+            EOSLobbyManager.AddPlayer(LobbyId(), a[1], a[2], attrs);
         }
         else if (a.Length >= 1 && a[0] == "leave") _lobby.Leave();
-        else if (a.Length == 0 && _lobbyId() != null)
-            foreach (var (id, attrs) in EOSLobbyManager.Members(_lobbyId()))
+        else if (a.Length == 0 && LobbyId() != null)
+            foreach (var (id, attrs) in EOSLobbyManager.Members(LobbyId()))
                 Console.WriteLine("member " + id + ": " + string.Join("; ", attrs.Select(kv => kv.Key + "=" + kv.Value)));
         else Console.WriteLine("lobby join ID NAME [host] | lobby add PUID NAME MODS | lobby leave | lobby");
     }
 
-    private static string _lobbyId() => ((IEOSLobbyManager)_lobby).CurrentLobbyId;
+    private static string LobbyId() => ((IEOSLobbyManager)_lobby).CurrentLobbyId;
 
     private static GameObject Panel(string name)
     {

@@ -139,7 +139,6 @@ namespace UnityEngine
             {
                 object w = c.Waiting;
                 if (w is WaitForEndOfFrame != endOfFrame) return;
-                if (w is WaitForSecondsRealtime s && Now < s.Until) return;
                 if (w is Coroutine inner && !inner.Done) return;
                 if (w is AsyncOperation op && !op.isDone) return;
                 if (w is CustomYieldInstruction y && y.keepWaiting) return;
@@ -181,7 +180,7 @@ namespace UnityEngine
 
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        internal readonly float Until;
+        private readonly float Until;
         public WaitForSecondsRealtime(float time) { Until = Engine.Now + time; }
         public override bool keepWaiting => Engine.Now < Until;
     }

@@ -707,10 +707,10 @@ namespace NomadModManager
         {
             foreach (var m in Mods.Where(x => x.UpdateStaged && (x.State == ModState.Running || x.State == ModState.StartedNow)).ToList())
             {
-                if (LiveBlocker(m) != null) continue;
                 var staged = StagedFor(m);
                 // Only updates whose files have all settled are swapped.
                 if (staged.Count == 0 || staged.Any(s => !Settled(s))) continue;
+                if (LiveBlocker(m) != null) continue;
                 // Mods built on this one are collected before it stops, but only those that can
                 // themselves go live. They are restarted with it, after the file swap.
                 var before = DependentsOf(m, false).Where(x => LiveBlocker(x) == null).ToList();

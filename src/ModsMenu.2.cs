@@ -354,7 +354,7 @@ namespace NomadModManager {
                 if (Toggle(ctrl, on, on ? "On" : "Off")) owner.Set(it, on ? "false" : "true");
             }
 
-            else if (it.Options != null && it.Options.Count > 0) {  // a known list
+            else if (!it.IsKey && it.Options != null && it.Options.Count > 0) {  // a known list
                 // A value that is not in the list counts as the first option, so the arrows still
                 // step from a valid index.
                 int idx = Math.Max(0, it.Options.FindIndex(o => string.Equals(o, it.Value, StringComparison.OrdinalIgnoreCase)));

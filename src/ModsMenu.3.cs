@@ -336,7 +336,7 @@ internal sealed partial class ModsMenu
 
         // The confirmation is tied to one mod, so clicking Remove on another row starts a new
         // three-second window.
-        var confirming = _confirm == m && Time.unscaledTime < _confirmUntil;
+        var confirming = _confirm != null && _confirm.Full == m.Full && Time.unscaledTime < _confirmUntil;
         switch (m.State)
         {
             case ModState.Running:

@@ -424,7 +424,7 @@ sealed partial class ModsMenu
 		Toast("Getting Nomad Mod Downloader from GitHub…", true);
 		AppFetcher.Start(_host, (ok, msg) =>
 		{
-			Toast(ok ? msg : msg + " You can also get it from the Microsoft Store, or from GitHub: https://github.com/example-author/NomadModDownloader/releases/latest", ok);
+			Toast(ok ? msg : msg + " You can also get it from the Microsoft Store, or from GitHub: " + AppFetcher.ReleasesPage, ok);
 		});
 	}
 

@@ -538,7 +538,8 @@ namespace NomadModManager
             {
                 foreach (NexusMod m in mods) _cat.SetNexusInfo(m.Id, m.Version, m.Author, m.Name, m.Summary);
                 _cat.Refresh();
-                if (_cat.UpdateCount > 0) Toast(string.Format("{0} mod update(s) on Nexus.", _cat.UpdateCount), true);
+                int onNexus = _cat.Mods.Count(x => x.UpdateFrom == "Nexus" && x.UpdateAvailable && !x.UpdateStaged);
+                if (onNexus > 0) Toast(string.Format("{0} mod update(s) on Nexus.", onNexus), true);
             }));
         }
 

@@ -34,6 +34,9 @@ internal static class Game
         string folder = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
         Directory.CreateDirectory(folder);
         Paths.SetExecutablePath(Path.Combine(folder, "NomadDrive.exe"));
+        // BepInEx starts a new LogOutput.log on each launch.
+        string log = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+        if (File.Exists(log)) File.Delete(log);
         Engine.DataPath = Path.Combine(folder, "SaveData");
         // The game's own language setting: NOMAD_LOCALE (e.g. fr), English when unset.
         string locale = Environment.GetEnvironmentVariable("NOMAD_LOCALE");

@@ -239,7 +239,7 @@ internal static class WebStandIn
             string text = (string)vars?["f"]?["name"]?[0]?["value"];
             var found = mods.Where(m => text == null || ((string)m["name"]).IndexOf(text.Trim('*'), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             string by = (vars?["s"]?[0] as JObject)?.Properties().FirstOrDefault()?.Name ?? "updatedAt";
-            found = found.OrderByDescending(m => m[by]?.ToString() is string s && long.TryParse(s, out long n) ? n.ToString("D20") : m[by]?.ToString()).ToList();
+            found = found.OrderByDescending(m => m[by] as JValue).ToList();
             int offset = (int?)vars?["o"] ?? 0, count = (int?)vars?["c"] ?? 20;
             data["mods"] = new JObject { ["totalCount"] = found.Count, ["nodes"] = new JArray(found.Skip(offset).Take(count).Select(m => Node(site, m))) };
         }

@@ -49,6 +49,7 @@ namespace NomadModManager.Tests
             using var asm = AssemblyDefinition.ReadAssembly(Path.Combine(Bin, "SampleMod.dll"));
             asm.Name.Name = name.Replace(" ", "");
             asm.MainModule.Name = asm.Name.Name + ".dll";
+            asm.MainModule.Mvid = Guid.NewGuid();
             CustomAttribute plugin = asm.MainModule.Types.First(t => t.Name == "SampleMod").CustomAttributes.First(a => a.AttributeType.Name == "BepInPlugin");
             TypeReference str = asm.MainModule.TypeSystem.String;
             plugin.ConstructorArguments[0] = new CustomAttributeArgument(str, guid);

@@ -179,7 +179,7 @@ namespace NomadModManager.Tests
                 game.Restart();
                 game.Send("press Mods");
                 GameRun.Eventually(() => !File.Exists(Path.Combine(game.Plugins, "Other Mod", "OtherMod.dll")));
-                Assert.Contains("Removed Other Mod (unsubscribed on 127.0.0.1)", File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "activity.log")));
+                GameRun.Eventually(() => File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "activity.log")).Contains("Removed Other Mod (unsubscribed on 127.0.0.1)"));
             }
         }
 
@@ -291,6 +291,7 @@ namespace NomadModManager.Tests
                 var screen = game.Screen();
                 GameRun.Eventually(() => (screen = game.Screen()).Contains("button: MODS (2)"), 30);
                 Assert.Contains("1 mod update(s) on 127.0.0.1.", screen);
+                Assert.Contains("1 mod update(s) on Nexus.", screen);
                 game.Send("press Mods");
                 game.Send("click Installed (");
                 screen = game.Screen();

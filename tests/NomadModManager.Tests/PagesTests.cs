@@ -24,19 +24,21 @@ namespace NomadModManager.Tests
             game.Send("click Edit");
             game.Send("type  there");
             game.Send("key Enter");
+            game.Send("click Change");
+            game.Send("key F");
             screen = game.Screen();
             Assert.Contains("Off", screen);
             Assert.Contains("Wild", screen);
             Assert.Contains("6", screen);
             Assert.Contains("hello there", screen);
             string cfg = Cfg(game, "test.samplemod");
-            foreach (string s in new[] { "Enabled = false", "Mode = Wild", "Speed = 6", "Greeting = hello there" }) Assert.Contains(s, cfg);
+            foreach (string s in new[] { "Enabled = false", "Mode = Wild", "Speed = 6", "Greeting = hello there", "Toggle = F" }) Assert.Contains(s, cfg);
 
-            game.Send("click Reset all (4)");
+            game.Send("click Reset all (5)");
             game.Send("click Sure? Reset all");
             game.Screen();
             cfg = Cfg(game, "test.samplemod");
-            foreach (string s in new[] { "Enabled = true", "Mode = Normal", "Speed = 5", "Greeting = hello" }) Assert.Contains(s, cfg);
+            foreach (string s in new[] { "Enabled = true", "Mode = Normal", "Speed = 5", "Greeting = hello", "Toggle = None" }) Assert.Contains(s, cfg);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace NomadModManager.Tests
             game.Start();
             game.Installed("Sample");
             game.Send("click Remove");
+            game.Send("wait 1.5");
             Assert.Contains("Sure?", game.Screen());
             game.Send("click Sure?");
             Assert.Contains("Removed Sample Mod.", game.Screen());
@@ -71,18 +72,24 @@ namespace NomadModManager.Tests
         [Fact]
         public void ReloadAppliesWhatWaitsAndChangesListsItWithUndo()
         {
-            using var game = new GameRun("SampleMod").Start();
+            using var game = new GameRun("SampleMod");
+            game.Mod("BepInEx/plugins/Other.dll", "test.other", "Other Mod", "1.0.0");
+            game.Start();
             game.Send("pause");
             game.Send("wait 0.3");
-            game.Installed();
+            game.Mod("BepInEx/plugins/Other.dll.nmm-new", "test.other", "Other Mod", "2.0.0");
+            game.Installed("Sample");
             game.Send("click Disable");
             Assert.Contains("Turns off on Reload", game.Screen());
-            game.Send("click Changes");
+            game.Send("click Changes (2)");
             var changes = game.Screen();
             Assert.Contains("Sample Mod", changes);
+            Assert.Contains("Other Mod", changes);
             Assert.Contains("Undo", changes);
+            game.Send("wait 3");
             game.Send("click Reload");
             game.LogUntil("Stopped without a restart: Sample Mod");
+            game.LogUntil("Updated without a restart: Other Mod 2.0.0");
         }
 
         [Fact]

@@ -209,9 +209,9 @@ namespace NomadModManager.Tests
             using (web) using (game)
             {
                 string calls = game.Downloader("2.7.2");
-                File.WriteAllText(Path.Combine(game.Dir, "BepInEx", "LogOutput.log"),
-                    "[Error  :   BepInEx] Error loading [Old Mod 1.0.0]: System.MissingMethodException: Method not found: void UnityEngine.GUI.Strange()\n");
                 game.Start();
+                File.AppendAllText(Path.Combine(game.Dir, "BepInEx", "LogOutput.log"),
+                    "[Error  :   BepInEx] Error loading [Old Mod 1.0.0]: System.MissingMethodException: Method not found: void UnityEngine.GUI.Strange()\n");
                 game.Send("press Mods");
                 game.Send("click Nexus mods");
                 game.Send("wait 1.5");

@@ -86,7 +86,7 @@ namespace NomadModManager.Tests
             Assert.Contains(game.Screen(), l => l.StartsWith("Needs Missing: It needs another mod that isn't installed or isn't switched on: test.missing."));
             game.Send("click Find it");
             var browse = game.Screen();
-            Assert.Contains("test.missing|", browse);
+            Assert.Contains(browse, l => l.StartsWith("test.missing"));
             Assert.Contains("Browse mods", browse);
         }
 

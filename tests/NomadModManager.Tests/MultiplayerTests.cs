@@ -51,7 +51,7 @@ namespace NomadModManager.Tests
             game.Send("click Multiplayer");
             Assert.Contains("Friend", game.Screen());
             game.Send("click Install these (2)");
-            game.Screen();
+            GameRun.Eventually(() => File.Exists(calls));
             Assert.Equal("--game-install 77,78", File.ReadAllLines(calls).Last());
         }
     }

@@ -17,10 +17,9 @@ namespace NomadModManager {
             get { try { return new Uri(Site).Host; } catch { return Site; } }
         }
         static bool _triedHttp;
-        public static bool TryHttpFallback() {                   // https → http when the site has no certificate yet
+        public static bool TryHttpFallback() {                   // one more try when nothing answered; https is never given up for plain http
             if (_triedHttp || !Site.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return false;
             _triedHttp = true;
-            Site = "http://" + Site.Substring(8);
             return true;
         }
         public static readonly string[] SortNames = { "Updated", "Newest", "Popular", "Endorsed" };
@@ -431,14 +430,14 @@ namespace NomadModManager {
                 foreach (var i in clean)
                     if (i.Rel.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) {
                         string rel = i.Rel.Substring(prefix.Length);
-                        if (!IsRootDoc(rel)) result[i.Entry] = rel;
+                        if (!IsRootDoc(rel) && !IsLoaderFile(rel)) result[i.Entry] = rel;
                     }
                 return result;                                       // already laid out for the game
             }
             if (clean.Any(i => i.Rel.Contains("/") && BepSubdirs.Contains(i.Rel.Split('/')[0]))) {
                 foreach (var i in clean) {
                     string top = i.Rel.Split('/')[0];
-                    if (i.Rel.Contains("/") && BepSubdirs.Contains(top)) result[i.Entry] = "BepInEx/" + i.Rel;
+                    if (i.Rel.Contains("/") && BepSubdirs.Contains(top)) { if (!IsLoaderFile("BepInEx/" + i.Rel)) result[i.Entry] = "BepInEx/" + i.Rel; }
                     else if (!IsRootDoc(i.Rel)) result[i.Entry] = folder + "/" + i.Rel;
                 }
                 return result;

@@ -374,12 +374,13 @@ namespace NomadModManager
         {
             SaveBackups.Create("before switching on " + m.Name, true);
             Activity.Add("Switched on " + m.Name);
-            // Re-enabling a mod taken out live this session cancels the queued disable and loads
-            // it again.
+            // Re-enabling a mod taken out live this session cancels the queued disable or removal
+            // and loads it again.
             if (_stoppedLive.Remove(m.Full))
             {
-                // It was taken out a moment ago — that is switched on again, not turned off
+                // It was taken out a moment ago — that is switched on again, not turned off or removed
                 Pending.Cancel(GameRoot, "disable", m.Rel);
+                Pending.Cancel(GameRoot, "remove", m.Rel);
                 Refresh();
                 StartLive(Find(m) ?? m, false, null);
                 return;
@@ -463,10 +464,10 @@ namespace NomadModManager
         {
             try
             {
-                // A folder is deleted whole. Either way, both the active and disabled file names
-                // are tried.
+                // A folder is deleted whole. Either way, the active, disabled and staged update
+                // file names are tried.
                 if (m.IsFolder) Directory.Delete(m.Full, true);
-                foreach (var f in new[] { m.Full, m.Full + ".disabled" }) if (File.Exists(f)) File.Delete(f);
+                foreach (var f in new[] { m.Full, m.Full + ".disabled", m.Full + ".nmm-new" }) if (File.Exists(f)) File.Delete(f);
                 var t = Toast;
                 if (t != null) t("Removed " + m.Name + ".", true);
             }

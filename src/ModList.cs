@@ -73,8 +73,9 @@ namespace NomadModManager
                 // A "~" or otherwise unparsable id leaves Id at 0, which marks the record as
                 // matched by name only.
                 int.TryParse(f[0], out m.Id);
-                // A record with neither an id nor a name cannot be matched, so it is dropped.
-                if (m.Id > 0 || m.Name.Length > 0) list.Add(m);
+                // A record with neither an id nor a name cannot be matched, so it is dropped, and so
+                // is one cut off before its first "@", whose id may have lost digits.
+                if ((m.Id > 0 || m.Name.Length > 0) && f.Length > 1) list.Add(m);
             }
             return list;
         }

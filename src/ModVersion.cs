@@ -182,8 +182,9 @@ namespace NomadModManager
             if (rest.Length > 0 && char.IsLetter(rest[0]))
             {
                 // "1.2.3final": a longer letter string is a full word,
-                // not a letter part. Keep it going to the stage table
-                if (!(rest.Length > 1 && char.IsLetter(rest[1])))
+                // not a letter part. Keep it going to the stage table, as "1.2.3b4" does with a
+                // stage letter and its number
+                if (!(rest.Length > 1 && (char.IsLetter(rest[1]) || char.IsDigit(rest[1]) && (rest[0] == 'a' || rest[0] == 'b'))))
                 {
                     // Gives 'a'=1 and 'z'=26; a non-Latin letter can fall outside that range, and
                     // the value is compared just the same.

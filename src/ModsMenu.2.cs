@@ -26,7 +26,7 @@ namespace NomadModManager {
 
             // Only mods that can be fetched by some id get counted. Mods already staged or about
             // to be removed are left out, so they are not downloaded twice.
-            var updates = _cat.Mods.Where(m => m.UpdateAvailable && !m.UpdateStaged && (m.NexusId > 0 || m.SiteId > 0) && m.State != ModState.WillRemove).ToList();
+            var updates = _cat.Mods.Where(m => m.UpdateAvailable && !m.UpdateStaged && (m.NexusId > 0 || m.SiteId > 0 || m.AltSiteId > 0) && m.State != ModState.WillRemove).ToList();
             float searchW = r.width - (updates.Count > 0 ? (upW + 10f) * _s : 0f);
 
             Rect fRect = new Rect(r.x, top, searchW, 42 * _s);
@@ -384,7 +384,7 @@ namespace NomadModManager {
                     var e = Event.current;
                     // The drag starts here but is set only on MouseUp, so one drag does a single
                     // write and does not write on every frame.
-                    if (e.type == EventType.MouseDown && bar.Contains(e.mousePosition)) { _dragging = it; _draggingOwner = owner; e.Use(); }
+                    if (e.type == EventType.MouseDown && bar.Contains(e.mousePosition)) { _dragging = it; _draggingOwner = owner; }
                     if (_dragging == it && (e.type == EventType.MouseDrag || e.type == EventType.MouseDown)) {
                         float f = Mathf.Clamp01((e.mousePosition.x - bar.x) / bar.width);
                         _dragValue = it.Min.Value + f * (it.Max.Value - it.Min.Value);

@@ -82,7 +82,7 @@ namespace NomadModManager
             float h = 64f * _s;
             if (note != null || d == null || d.Same) return h + 30f * _s;
             foreach (var (text, _) in DiffLines(d))
-                h += _wrapSmall.CalcHeight(Lang.C(text), w - 240f * _s) + 18f * _s;
+                h += _wrapSmall.CalcHeight(Lang.C(text), w - 280f * _s) + 18f * _s;
             return h + 10f * _s;
         }
 
@@ -305,7 +305,7 @@ namespace NomadModManager
                 // px scaled. For example, a 400 view over 1600 of content gives 400*400/1600 =
                 // 100.
                 float handle = Mathf.Max(44f * _s, view.height * view.height / contentH);
-                if (evt.type == EventType.MouseDown) { if (Grow(track, 6f * _s).Contains(evt.mousePosition)) { _dragBar = true; evt.Use(); } }
+                if (evt.type == EventType.MouseDown) { if (Grow(track, 6f * _s).Contains(evt.mousePosition)) _dragBar = true; }
                 if (evt.type == EventType.MouseUp) _dragBar = false;
                 // Maps the pointer so the handle's centre follows it. Dividing by (view.height -
                 // handle) spreads the full 0..max range over the handle's travel. A MouseDown on

@@ -227,6 +227,8 @@ sealed partial class ModsMenu
 			_details = d;
 			_detailsError = err;
 			_detailsLoading = 0;
+			// A failed load shows a toast and returns to the list rather than leaving an empty page.
+			if (d == null) { Toast(err ?? "Couldn't load the mod's page.", false); CloseDetails(); }
 		}));
 	}
 
@@ -360,8 +362,8 @@ sealed partial class ModsMenu
 		// A changelog is often longer than the description runs, so the space has to fit each one rather than a guess.
 		var rows = new List<float>();
 		// Each file row needs 64 units for its name and details, plus the wrapped height of its
-		// text, measured 200 units narrower than the row to leave room for the install button.
-		float FileH(NexusFile f, float w) { string t = FileText(f); return 64 * _s + (t.Length > 0 ? _wrapSmall.CalcHeight(Lang.C(t), w - 200 * _s) + 8 * _s : 0); }
+		// text, measured 220 units narrower than the row, as it is drawn, to leave room for the install button.
+		float FileH(NexusFile f, float w) { string t = FileText(f); return 64 * _s + (t.Length > 0 ? _wrapSmall.CalcHeight(Lang.C(t), w - 220 * _s) + 8 * _s : 0); }
 		foreach (var f in files) rows.Add(FileH(f, dw));
 		// The total must use the same spacings as the drawing loop below (20 after the text, 40
 		// after the heading, 10 between files), or the scroll area ends too early or too late.

@@ -370,7 +370,7 @@ namespace NomadModManager
                     _navRepeat = Time.unscaledTime + 0.12f;
                 }
             }
-            if (dir >= 0) { _padMode = true; _navDir = dir; }
+            if (dir >= 0) { _padMode = true; _navDir = dir; if (_navRepeat == 0f) _navRepeat = Time.unscaledTime + 0.35f; }
 
             // Ignore the frame the menu opened on, so the A that opened it does not also press a button.
             bool ready = Time.unscaledTime - _openedAt > 0.25f;

@@ -228,11 +228,11 @@ namespace NomadModManager
                         case "nbsp": rep = " "; break;
                         default:
                             // "#x41" and "#65" both become "A". ConvertFromUtf32 throws for values
-                            // outside the Unicode range or in the surrogate block.
+                            // outside the Unicode range or in the surrogate block, so those are copied.
                             if (ent.StartsWith("#x") && int.TryParse(ent.Substring(2), System.Globalization.NumberStyles.HexNumber, null, out int hex))
-                                rep = char.ConvertFromUtf32(hex);
+                                rep = hex >= 0 && hex <= 0x10FFFF && (hex < 0xD800 || hex > 0xDFFF) ? char.ConvertFromUtf32(hex) : null;
                             else if (ent.StartsWith("#") && int.TryParse(ent.Substring(1), out int dec))
-                                rep = char.ConvertFromUtf32(dec);
+                                rep = dec >= 0 && dec <= 0x10FFFF && (dec < 0xD800 || dec > 0xDFFF) ? char.ConvertFromUtf32(dec) : null;
                             break;
                     }
                     // i = semi plus the loop's i++ resumes just after the ';'.

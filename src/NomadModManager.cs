@@ -29,7 +29,7 @@ namespace NomadModManager
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                 // Newlines are flattened so one action always stays on one line for Recent to
                 // parse.
-                File.AppendAllText(FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + text.Replace("\n", " ") + "\r\n");
+                File.AppendAllText(FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + text.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ') + "\r\n");
                 // Drop the cached list so the next Recent call reads the new line.
                 _cache = null;
                 // Once the file passes about 120 KB it is cut back to its last 300 lines, so the

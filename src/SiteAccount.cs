@@ -145,7 +145,7 @@ namespace NomadModManager
             string body = string.Join("&", form.Select(kv => Uri.EscapeDataString(kv.Key) + "=" +
                 Uri.EscapeDataString(kv.Value ?? "")).ToArray());
             // At most two tries: a response code of 0 means nothing answered, and the retry only
-            // happens if the site agrees to fall back to plain HTTP.
+            // happens once a session, to the same https address.
             for (int attempt = 0; attempt < 2; attempt++)
             {
                 using (var req = new UnityWebRequest(Community.Site + "index.php?p=api&do=" + what,

@@ -139,7 +139,7 @@ namespace NomadModManager
             var leftover = new List<KeyValuePair<string, string>>();
 
             // Removals run first, then staged swaps, then toggles. StagedFiles is read after
-            // removals, so files staged inside a removed folder are already gone. Toggles run
+            // removals, so files staged inside or beside a removed mod are already gone. Toggles run
             // last, so a freshly swapped-in DLL is renamed as the toggle asks.
             foreach (var op in ops.Where(o => o.Key == "remove"))
             {
@@ -147,7 +147,7 @@ namespace NomadModManager
                 {
                     string full = Full(gameRoot, op.Value);
                     if (Directory.Exists(full)) Directory.Delete(full, true);
-                    foreach (string either in new[] { full, full + OffSuffix })
+                    foreach (string either in new[] { full, full + OffSuffix, full + NewSuffix })
                         if (File.Exists(either)) File.Delete(either);
                     log("Removed " + op.Value);
                     done++;

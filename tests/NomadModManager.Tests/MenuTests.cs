@@ -78,7 +78,7 @@ namespace NomadModManager.Tests
             game.Send("wait 0.2");
             game.Screen();
             Assert.Contains("StartNewModsAutomatically = false", game.Config);
-            game.Send("pad down");
+            game.Send("pad down 0.1");
             game.Send("pad south");
             Assert.Contains("Sample Mod is off — no restart needed.", game.Screen());
 

@@ -34,9 +34,9 @@ namespace NomadModManager.Tests
                 Community.Plan(new List<string> { "Wrap/Pack/Mod.dll", "Wrap/Pack/docs/readme.txt", "Wrap/Pack/" }.Select(n => n).ToList(), "BepInEx/plugins/Pack")
                     .ToDictionary(kv => kv.Key.Substring(5), kv => kv.Value));
             Assert.Equal(new[] { "BepInEx/plugins/X/x.dll" },
-                Community.Plan(new List<string> { "Game/BepInEx/plugins/X/x.dll", "Game/README.md", "Game/winhttp.dll", "Game/BepInEx/core/BepInEx.Core.dll", "Game/tool.exe" }, "BepInEx/plugins/X").Values);
+                Community.Plan(new List<string> { "README.md", "Game/BepInEx/plugins/X/x.dll", "Game/README.md", "Game/winhttp.dll", "Game/BepInEx/core/BepInEx.Core.dll", "Game/tool.exe" }, "BepInEx/plugins/X").Values);
             Assert.Equal(new[] { "BepInEx/plugins/x.dll", "BepInEx/config/x.cfg", "BepInEx/plugins/Mine/extra/y.dll" },
-                Community.Plan(new List<string> { "plugins/x.dll", "config/x.cfg", "extra/y.dll", "notes.txt", "__MACOSX/plugins/._x.dll", "Thumbs.db" }, "BepInEx/plugins/Mine").Values);
+                Community.Plan(new List<string> { "plugins/x.dll", "config/x.cfg", "config/BepInEx.cfg", "extra/y.dll", "notes.txt", "__MACOSX/plugins/._x.dll", "Thumbs.db" }, "BepInEx/plugins/Mine").Values);
             Assert.Throws<InvalidOperationException>(() => Community.Plan(new List<string> { "Pack/readme.txt" }, "BepInEx/plugins/Pack"));
 
             Assert.EndsWith(Path.Combine("BepInEx", "plugins", "a.dll"), Community.SafeJoin(_game.Dir, "BepInEx\\plugins\\a.dll"));
@@ -47,6 +47,10 @@ namespace NomadModManager.Tests
         [Fact]
         public void ADownloadThatDoesNotMatchItsHashIsNotInstalled()
         {
+            Community.Site = "https://localhost:1/";
+            Run(Community.Details(1, (d, err) => { }));
+            Assert.Equal("https://localhost:1/", Community.Site);
+
             using var web = new WebRun();
             JObject mod = WebRun.SiteMod(1, "Sample Mod", "test.samplemod", "Gameplay", (11, "1.0.0"));
             mod["versions"][0]["sha256"] = new string('0', 64);
@@ -78,6 +82,7 @@ namespace NomadModManager.Tests
             Assert.Equal((Community.HostName, "3.0.0", 9), (signs.UpdateFrom, signs.NexusVersion, signs.AltSiteId));
             Assert.Equal(("Nexus", "3.0.0"), (kit.UpdateFrom, kit.NexusVersion));
             Assert.True(signs.UpdateAvailable && kit.UpdateAvailable);
+            Assert.True(ModCatalog.IsNewer("1.0.0b5", "1.0.0b4") && ModCatalog.IsNewer("1.0.0", "1.0.0b5"));
         }
 
         [Fact]
@@ -86,7 +91,7 @@ namespace NomadModManager.Tests
             using var web = new WebRun();
             JObject Mod(int id, int downloads, params (string category, string ext)[] files) => new JObject
             {
-                ["modId"] = id, ["name"] = "Mod " + id, ["version"] = "1.0", ["author"] = "a", ["downloads"] = downloads, ["updatedAt"] = "2026-01-0" + id,
+                ["modId"] = id, ["name"] = "Mod " + id + " &#xD83D;", ["version"] = "1.0", ["author"] = "a", ["downloads"] = downloads, ["updatedAt"] = "2026-01-0" + id,
                 ["files"] = new JArray(files.Select((f, i) => new JObject { ["fileId"] = id * 10 + i, ["category"] = f.category, ["detectedFileExtension"] = f.ext })),
             };
             web.Write("nexus.json", new JObject { ["mods"] = new JArray(Mod(1, 5, ("MAIN", "zip")), Mod(2, 5, ("MAIN", "exe")), Mod(3, 5, ("MAIN", "exe"), ("OLD_VERSION", "zip")),

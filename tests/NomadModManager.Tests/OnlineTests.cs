@@ -261,6 +261,11 @@ namespace NomadModManager.Tests
                 game.Send("press Mods");
                 game.Send("click Nexus mods");
                 game.Send("wait 1");
+                Assert.Contains("Road Signs", game.Screen());
+                web.Write("nexus.json", new JObject { ["mods"] = new JArray() });
+                game.Send("click Details");
+                game.Send("wait 1");
+                Assert.Contains("Nexus: Mod not found", game.Screen());
                 game.Send("click Get from GitHub");
                 string exe = Path.Combine(game.Dir, "AppData", "Programs", "NomadModDownloader", "NomadModDownloader.exe");
                 GameRun.Eventually(() => File.Exists(Path.Combine(game.Dir, "BepInEx", "NomadModManager", "downloader.txt")));

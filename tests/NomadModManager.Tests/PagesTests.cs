@@ -33,8 +33,11 @@ namespace NomadModManager.Tests
             Assert.Contains("hello there", screen);
             string cfg = Cfg(game, "test.samplemod");
             foreach (string s in new[] { "Enabled = false", "Mode = Wild", "Speed = 6", "Greeting = hello there", "Toggle = F" }) Assert.Contains(s, cfg);
+            game.Send("click 6");
+            game.Screen();
+            Assert.Contains("Speed = 5", Cfg(game, "test.samplemod"));
 
-            game.Send("click Reset all (5)");
+            game.Send("click Reset all (4)");
             game.Send("click Sure? Reset all");
             game.Screen();
             cfg = Cfg(game, "test.samplemod");
@@ -75,6 +78,9 @@ namespace NomadModManager.Tests
             game.Mod("BepInEx/plugins/Needy.dll", "test.needy", "Needy Mod", "1.0.0", needs: "test.missing");
             game.Mod("BepInEx/plugins/Twin.dll", "test.twin", "Twin Mod", "1.0.0");
             game.Mod("BepInEx/plugins/Twin2/Twin.dll", "test.twin", "Twin Mod", "2.0.0");
+            game.Mod("BepInEx/plugins/Waiting.dll", "test.waiting", "Waiting Mod", "1.0.0", needs: "test.dep");
+            game.Mod("BepInEx/plugins/Dep.dll.disabled", "test.dep", "Dep", "1.0.0");
+            game.Settings("[General]\nStartNewModsAutomatically = false\n");
             game.Start();
             Assert.Contains("Could not load [Needy Mod 1.0.0] because it has missing dependencies: test.missing", game.Log);
             game.Installed();
@@ -82,6 +88,24 @@ namespace NomadModManager.Tests
             Assert.Contains("Didn't start: Needs Missing", screen);
             Assert.Contains("Didn't start: Another copy is newer", screen);
             Assert.Contains("Remove copy", screen);
+
+            game.Send("type Dep");
+            game.Send("click Enable");
+            game.Send("wait 4");
+            game.Send("click Start now");
+            game.LogUntil("Started without a restart: Dep 1.0.0");
+            using (new FileStream(Path.Combine(game.Plugins, "Dep.dll"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                game.Send("click Remove");
+                game.Send("wait 1.5");
+                game.Send("click Sure?");
+                Assert.Contains("Dep is off now; its files are deleted next time the game starts.", game.Screen());
+            }
+            for (int i = 0; i < 3; i++) game.Send("key Backspace");
+            game.Send("click Turn on Dep");
+            game.Screen();
+            string pending = Path.Combine(game.Dir, "BepInEx", "NomadModManager", "pending.txt");
+            Assert.False(File.Exists(pending) && File.ReadAllText(pending).Contains("remove"));
             game.Send("click Why?");
             Assert.Contains(game.Screen(), l => l.StartsWith("Needs Missing: It needs another mod that isn't installed or isn't switched on: test.missing."));
             game.Send("click Find it");

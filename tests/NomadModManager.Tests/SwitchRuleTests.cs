@@ -76,13 +76,16 @@ namespace NomadModManager.Tests
             File.WriteAllText(Path.Combine(plugins, "off.dll.nmm-new"), "new");
             File.WriteAllText(Path.Combine(plugins, "on.dll"), "old");
             File.WriteAllText(Path.Combine(plugins, "on.dll.nmm-new"), "new");
+            File.WriteAllText(Path.Combine(plugins, "rm.dll"), "old");
+            File.WriteAllText(Path.Combine(plugins, "rm.dll.nmm-new"), "new");
             Pending.Write(root, new List<KeyValuePair<string, string>>
             {
-                new("disable", "BepInEx/plugins/on.dll"), new("remove", "BepInEx/plugins/Gone"), new("remove", "BepInEx/../evil"),
+                new("disable", "BepInEx/plugins/on.dll"), new("remove", "BepInEx/plugins/Gone"), new("remove", "BepInEx/plugins/rm.dll"), new("remove", "BepInEx/../evil"),
             });
             var said = new List<string>();
-            Assert.Equal(4, Pending.ApplyAll(root, said.Add));
+            Assert.Equal(5, Pending.ApplyAll(root, said.Add));
             Assert.False(Directory.Exists(Path.Combine(plugins, "Gone")));
+            Assert.False(File.Exists(Path.Combine(plugins, "rm.dll")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(plugins, "off.dll.disabled")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(plugins, "on.dll.disabled")));
             Assert.False(File.Exists(Path.Combine(plugins, "on.dll")));

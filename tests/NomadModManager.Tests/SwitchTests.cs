@@ -33,9 +33,11 @@ namespace NomadModManager.Tests
             game.Send("click Remove");
             game.Send("wait 1.5");
             Assert.Contains("Sure?", game.Screen());
+            File.WriteAllText(Path.Combine(game.Plugins, "SampleMod.dll.nmm-new"), "staged");
             game.Send("click Sure?");
             Assert.Contains("Removed Sample Mod.", game.Screen());
             Assert.False(File.Exists(Path.Combine(game.Plugins, "SampleMod.dll")));
+            Assert.False(File.Exists(Path.Combine(game.Plugins, "SampleMod.dll.nmm-new")));
 
             for (int i = 0; i < 6; i++) game.Send("key Backspace");
             game.Send("click Remove");

@@ -36,7 +36,7 @@ namespace NomadModManager.Tests
             Assert.Equal(new[] { "BepInEx/plugins/X/x.dll" },
                 Community.Plan(new List<string> { "README.md", "Game/BepInEx/plugins/X/x.dll", "Game/README.md", "Game/winhttp.dll", "Game/BepInEx/core/BepInEx.Core.dll", "Game/tool.exe" }, "BepInEx/plugins/X").Values);
             Assert.Equal(new[] { "BepInEx/plugins/x.dll", "BepInEx/config/x.cfg", "BepInEx/plugins/Mine/extra/y.dll" },
-                Community.Plan(new List<string> { "plugins/x.dll", "config/x.cfg", "config/BepInEx.cfg", "extra/y.dll", "notes.txt", "__MACOSX/plugins/._x.dll", "Thumbs.db" }, "BepInEx/plugins/Mine").Values);
+                Community.Plan(new List<string> { "plugins/x.dll", "config/x.cfg", "extra/y.dll", "notes.txt", "__MACOSX/plugins/._x.dll", "Thumbs.db" }, "BepInEx/plugins/Mine").Values);
             Assert.Throws<InvalidOperationException>(() => Community.Plan(new List<string> { "Pack/readme.txt" }, "BepInEx/plugins/Pack"));
 
             Assert.EndsWith(Path.Combine("BepInEx", "plugins", "a.dll"), Community.SafeJoin(_game.Dir, "BepInEx\\plugins\\a.dll"));

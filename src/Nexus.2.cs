@@ -227,12 +227,11 @@ namespace NomadModManager
                         case "apos": rep = "'"; break;
                         case "nbsp": rep = " "; break;
                         default:
-                            // "#x41" and "#65" both become "A". ConvertFromUtf32 throws for values
-                            // outside the Unicode range or in the surrogate block, so those are copied.
+                            // "#x41" and "#65" both become "A".
                             if (ent.StartsWith("#x") && int.TryParse(ent.Substring(2), System.Globalization.NumberStyles.HexNumber, null, out int hex))
-                                rep = hex >= 0 && hex <= 0x10FFFF && (hex < 0xD800 || hex > 0xDFFF) ? char.ConvertFromUtf32(hex) : null;
+                                rep = CodePoint(hex);
                             else if (ent.StartsWith("#") && int.TryParse(ent.Substring(1), out int dec))
-                                rep = dec >= 0 && dec <= 0x10FFFF && (dec < 0xD800 || dec > 0xDFFF) ? char.ConvertFromUtf32(dec) : null;
+                                rep = CodePoint(dec);
                             break;
                     }
                     // i = semi plus the loop's i++ resumes just after the ';'.
@@ -242,6 +241,10 @@ namespace NomadModManager
             }
             return b.ToString();
         }
+
+        // ConvertFromUtf32 throws for values outside the Unicode range or in the surrogate block,
+        // so those give null and the entity is copied.
+        private static string CodePoint(int c) => c >= 0 && c <= 0x10FFFF && (c < 0xD800 || c > 0xDFFF) ? char.ConvertFromUtf32(c) : null;
 
         /// <summary>Renders Nexus BBCode to plain text: images and YouTube embeds are dropped,
         /// list items become bullets, block tags become line breaks, remaining tags and HTML

@@ -16,16 +16,16 @@ namespace NomadModManager {
         public static string HostName {
             get { try { return new Uri(Site).Host; } catch { return Site; } }
         }
-        static bool _triedHttp;
-        public static bool TryHttpFallback() {                   // one more try when nothing answered; https is never given up for plain http
-            if (_triedHttp || !Site.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return false;
-            _triedHttp = true;
+        static bool _retried;
+        public static bool RetryOnce() {                         // one more try when nothing answered; https is never given up for plain http
+            if (_retried || !Site.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return false;
+            _retried = true;
             return true;
         }
         public static readonly string[] SortNames = { "Updated", "Newest", "Popular", "Endorsed" };
         static readonly string[] SortKeys = { "updated", "new", "downloads", "endorsed" };
 
-        const string Busy_ = "Another mod is still installing.";
+        const string BusyMessage = "Another mod is still installing.";
 
         public static int Busy;                                  // mod id being installed (0 = none)
         public static float Progress;
@@ -45,7 +45,7 @@ namespace NomadModManager {
                         else ok(json);
                         yield break;
                     }
-                    if (attempt == 0 && req.responseCode == 0 && TryHttpFallback()) continue;
+                    if (attempt == 0 && req.responseCode == 0 && RetryOnce()) continue;
                     fail(req.responseCode == 404 ? "Mod not found" : "Couldn't reach " + HostName + " (" + req.error + ")");
                     yield break;
                 }
@@ -158,7 +158,7 @@ namespace NomadModManager {
 
         // ── install / update a site file ──────────────────────────────────────
         public static IEnumerator Install(int modId, int versionId, Action<bool, string> done, bool sub = false) {
-            if (Busy != 0) { done(false, Busy_); yield break; }
+            if (Busy != 0) { done(false, BusyMessage); yield break; }
             Busy = modId; Progress = 0f;
             try {
                 Status = "Getting the mod's details…";
@@ -241,7 +241,7 @@ namespace NomadModManager {
             try {
                 JObject json = null; long code = 0;
                 yield return SiteAccount.Post("account.subscriptions",
-                    new Dictionary<string, string> { ["bep"] = 6.ToString() },
+                    new Dictionary<string, string> { ["bep"] = Bep.Major.ToString() },
                     (x, c) => { json = x; code = c; });
                 if (json == null || code != 200) yield break;            // signed out, off the air — leave things
                 var jmods = json["mods"] as JArray;

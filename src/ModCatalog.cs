@@ -41,21 +41,21 @@ namespace NomadModManager
             catch { }
         }
 
-        public IEnumerable<int> NexusIds { get { return Mods.Where(m => m.NexusId > 0).Select(delegate(ModEntry m) { return m.NexusId; }).Distinct(); } }
-        public IEnumerable<int> SiteIds { get { return Mods.Where(m => m.SiteId > 0).Select(delegate(ModEntry m) { return m.SiteId; }).Distinct(); } }
+        public IEnumerable<int> NexusIds { get { return Mods.Where(m => m.NexusId > 0).Select(m => m.NexusId).Distinct(); } }
+        public IEnumerable<int> SiteIds { get { return Mods.Where(m => m.SiteId > 0).Select(m => m.SiteId).Distinct(); } }
         public IEnumerable<int> NexusOnlyIds
         {
-            get { return Mods.Where(m => m.SiteId == 0 && m.NexusId > 0 && !m.IsSelf).Select(delegate(ModEntry m) { return m.NexusId; }).Distinct(); }
+            get { return Mods.Where(m => m.SiteId == 0 && m.NexusId > 0 && !m.IsSelf).Select(m => m.NexusId).Distinct(); }
         }
         public IEnumerable<string> NexusOnlyNames
         {
             get { return Mods.Where(m => m.SiteId == 0 && !m.IsSelf && m.Author.Length > 0 && m.Author != UnknownAuthor)
-                .Select(delegate(ModEntry m) { return NameKey(m.Name) + "~" + NameKey(m.Author); }).Where(k => k.Length > 4 && !k.EndsWith("~")).Distinct(); }
+                .Select(m => NameKey(m.Name) + "~" + NameKey(m.Author)).Where(k => k.Length > 4 && !k.EndsWith("~")).Distinct(); }
         }
         public bool KnowsNexus(int id) { return _nexus.ContainsKey(id); }
         public void ForgetVerdicts() { _verdicts.Clear(); }
-        public bool IsSiteInstalled(int siteId) { return Mods.Any(delegate(ModEntry m) { return m.SiteId == siteId && m.State != ModState.WillRemove; }); }
-        public ModEntry SiteEntry(int siteId) { return Mods.FirstOrDefault(delegate(ModEntry m) { return m.SiteId == siteId && m.State != ModState.WillRemove; }); }
+        public bool IsSiteInstalled(int siteId) { return Mods.Any(m => m.SiteId == siteId && m.State != ModState.WillRemove); }
+        public ModEntry SiteEntry(int siteId) { return Mods.FirstOrDefault(m => m.SiteId == siteId && m.State != ModState.WillRemove); }
         public void SetSiteInfo(SiteMod m) { if (m != null && m.Id > 0) _site[m.Id] = m; }
         public bool IsInstalled(int nexusId) { return Mods.Any(m => m.NexusId == nexusId && m.State != ModState.WillRemove); }
 
@@ -121,7 +121,7 @@ namespace NomadModManager
                     else if (!n.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) continue;
                     // The second form of the same file is skipped once the first has made the
                     // entry.
-                    if (list.Any(@in => @in.Full.Equals(full, StringComparison.OrdinalIgnoreCase))) continue;
+                    if (list.Any(x => x.Full.Equals(full, StringComparison.OrdinalIgnoreCase))) continue;
                 }
                 var m = new ModEntry { Full = full, IsFolder = isDir, Rel = "BepInEx/plugins/" + Path.GetFileName(full) };
 
@@ -161,7 +161,7 @@ namespace NomadModManager
                 }
                 if (m.Name.Length == 0) ReadMeta(m);
                 if (m.Name.Length == 0) m.Name = Path.GetFileNameWithoutExtension(full);
-                m.IsSelf = m.Guids.Contains("talvotra.nomadmodmanager");
+                m.IsSelf = m.Guids.Contains(ModManagerPlugin.Guid);
 
                 // Where it came from, and does it know a newer version
                 var owner = Community.OwnerOf(sites, m.Rel);
@@ -181,7 +181,7 @@ namespace NomadModManager
                 // The name fallback applies only when neither host nor manifest gave an id.
                 if (m.SiteId == 0 && m.NexusId == 0 && _byName.TryGetValue(NameKey(m.Name), out var byName)) m.NexusId = byName;
                 // This mod's own entry always carries a Nexus id, even when no record names one.
-                if (m.IsSelf && m.NexusId == 0) m.NexusId = 51; // it manages the install, whatever the files say
+                if (m.IsSelf && m.NexusId == 0) m.NexusId = Nexus.DownloaderModId; // it manages the install, whatever the files say
                 if (m.SiteId == 0 && m.NexusId > 0 && _nexus.TryGetValue(m.NexusId, out var nx))
                 {
                     m.NexusVersion = nx.Item1;
@@ -197,7 +197,7 @@ namespace NomadModManager
                     : m.NexusId > 0 && _nexus.TryGetValue(m.NexusId, out var nn) && nn.Item3.Length > 0 ? Categories.Classify(nn.Item3, nn.Item4)
                     : Categories.Classify(m.Name, string.Join(" ", m.Guids.ToArray()));
 
-                var pendingAction = pending.FirstOrDefault(delegate(KeyValuePair<string, string> o) { return o.Value.Equals(m.Rel, StringComparison.OrdinalIgnoreCase); }).Key;
+                var pendingAction = pending.FirstOrDefault(o => o.Value.Equals(m.Rel, StringComparison.OrdinalIgnoreCase)).Key;
                 if (m.InUse) _ranThisSession.Add(full);
                 // Order matters. A mod taken out live this session with no plugin left outranks
                 // any queued action, then remove, disable and enable, then the live state.
@@ -307,7 +307,7 @@ namespace NomadModManager
                 // Inspect is cached by write time, so calling it twice costs one read. A Fresh
                 // verdict, or a DLL that references the game or has IL, goes through LoadFresh
                 // with itself as source. Anything else uses Load.
-                try { started.AddRange(v.Fresh || Inspect(v.Dll).Item2 || Inspect(v.Dll).Item3 ? HotLoader.LoadFresh(new[] { (v.Dll, v.Dll) }) : HotLoader.Load(v)); _ranThisSession.Add(m.Full); _hotLoaded[v.Dll] = ""; }
+                try { started.AddRange(v.Fresh || Inspect(v.Dll).referencesGame || Inspect(v.Dll).hasIL ? HotLoader.LoadFresh(new[] { (v.Dll, v.Dll) }) : HotLoader.Load(v)); _ranThisSession.Add(m.Full); _hotLoaded[v.Dll] = ""; }
                 catch (Exception ex)
                 {
                     var why = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
@@ -315,8 +315,7 @@ namespace NomadModManager
                     // that ClassifyNotRunning shows as Failed.
                     _hotLoaded[v.Dll] = "Couldn't start: " + why;
                     ModManagerPlugin.Log.LogError($"Hot-load of {Path.GetFileName(v.Dll)} failed: {ex}");
-                    var t = Toast;
-                    if (t != null) t(m.Name + " couldn't start now — it will start after a restart.", false);
+                    Toast?.Invoke(m.Name + " couldn't start now — it will start after a restart.", false);
                 }
             }
             // Runs after every attempt, failed ones too. These DLLs stop counting as startup
@@ -325,8 +324,7 @@ namespace NomadModManager
             if (started.Count > 0)
             {
                 ModManagerPlugin.Log.LogMessage("Started without a restart: " + string.Join(", ", started.ToArray()));
-                var t2 = Toast;
-                if (t2 != null) t2(m.Name + " is on — no restart needed.", true);
+                Toast?.Invoke(m.Name + " is on — no restart needed.", true);
             }
             // The scan reruns so the state reflects what just loaded.
             Refresh();
@@ -350,15 +348,14 @@ namespace NomadModManager
                 // says whether the menu or a restart applies it.
                 if (blocker == null) { DisableLive(m); Refresh(); return; }
                 Pending.Add(GameRoot, "disable", m.Rel);
-                var t = Toast;
-                if (t != null) t(blocker == AtMenu ? m.Name + " turns off when you go to the main menu — no restart needed."
+                Toast?.Invoke(blocker == AtMenu ? m.Name + " turns off when you go to the main menu — no restart needed."
                     : m.Name + " turns off when you restart (" + blocker + ").", true);
             }
             else if (m.InUse)
             {
                 // Already running but nothing we could take out on the spot
                 Pending.Add(GameRoot, "disable", m.Rel);
-                var t = Toast; if (t != null) t(m.Name + " turns off when you restart.", true);
+                Toast?.Invoke(m.Name + " turns off when you restart.", true);
             }
             else
             {
@@ -450,8 +447,7 @@ namespace NomadModManager
                     return;
                 }
                 Pending.Add(GameRoot, "remove", m.Rel);
-                var t = Toast;
-                if (t != null) t(blocker == AtMenu ? m.Name + " is removed when you go to the main menu — no restart needed."
+                Toast?.Invoke(blocker == AtMenu ? m.Name + " is removed when you go to the main menu — no restart needed."
                     : m.Name + " is removed when you restart.", true);
             }
             else DeleteFiles(m);
@@ -468,15 +464,13 @@ namespace NomadModManager
                 // file names are tried.
                 if (m.IsFolder) Directory.Delete(m.Full, true);
                 foreach (var f in new[] { m.Full, m.Full + ".disabled", m.Full + ".nmm-new" }) if (File.Exists(f)) File.Delete(f);
-                var t = Toast;
-                if (t != null) t("Removed " + m.Name + ".", true);
+                Toast?.Invoke("Removed " + m.Name + ".", true);
             }
             catch
             {
                 // Any delete failure queues removal for the next start.
                 Pending.Add(GameRoot, "remove", m.Rel);
-                var t2 = Toast;
-                if (t2 != null) t2(m.Name + " is removed when you restart.", true);
+                Toast?.Invoke(m.Name + " is removed when you restart.", true);
             }
         }
 
@@ -560,7 +554,7 @@ namespace NomadModManager
             if (startupBlocker != null) return startupBlocker;
             // Anything left is safe only at the main menu, or while ReloadNow is running, which is
             // called from there.
-            return AtMainMenu() || _reloading ? (string)null : AtMenu;
+            return AtMainMenu() || _reloading ? null : AtMenu;
         }
 
         // Apply everything that can go in now without a restart — called once the game is at the main menu.
@@ -579,8 +573,7 @@ namespace NomadModManager
             finally { _reloading = false; }
             // The count is taken after the last refresh, so it reflects what is still left.
             var left = RestartItems;
-            var t = Toast;
-            if (t != null) t(left == 0 ? "Mods reloaded — no restart needed." : string.Format("Mods reloaded. {0} change(s) still need a restart.", left), left == 0);
+            Toast?.Invoke(left == 0 ? "Mods reloaded — no restart needed." : string.Format("Mods reloaded. {0} change(s) still need a restart.", left), left == 0);
             return left;
         }
         bool _reloading;
@@ -791,14 +784,14 @@ namespace NomadModManager
 
         void ReadMeta(ModEntry m)
         {
-            var dll = m.Dlls.Concat(m.OffDlls).FirstOrDefault(d => GetVerdictName(d) != null);
+            var dll = m.Dlls.Concat(m.OffDlls).FirstOrDefault(d => ReadPluginName(d) != null);
             if (dll == null) return;
-            // GetVerdictName returned non-null, so it has just filled _meta for this file.
+            // ReadPluginName returned non-null, so it has just filled _meta for this file.
             var t = _meta[dll];
             m.Name = t.Item2; m.Version = t.Item3;
         }
 
-        string GetVerdictName(string dll)
+        string ReadPluginName(string dll)
         {
             try
             {

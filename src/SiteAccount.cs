@@ -157,7 +157,7 @@ namespace NomadModManager
                     if (Has) req.SetRequestHeader("X-Nomad-Key", Key);
                     req.timeout = 20;
                     yield return req.SendWebRequest();
-                    if (req.responseCode == 0 && attempt == 0 && Community.TryHttpFallback()) continue;
+                    if (req.responseCode == 0 && attempt == 0 && Community.RetryOnce()) continue;
                     JObject j = null;
                     // A body that isn't JSON leaves j null; callers must handle null alongside the
                     // code.

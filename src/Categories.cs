@@ -48,8 +48,7 @@ namespace NomadModManager
                 if (string.IsNullOrEmpty(text)) continue;
                 foreach (var rule in Rules)
                 {
-                    string category = rule.Name;
-                    if (rule.Pattern.IsMatch(text)) return category;
+                    if (rule.Pattern.IsMatch(text)) return rule.Name;
                 }
             }
             return Misc;

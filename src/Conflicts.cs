@@ -67,14 +67,13 @@ namespace NomadModManager
         {
             if (string.IsNullOrEmpty(owner)) return false;
             // BepInEx itself, Harmony, and our own books - not mods.
-            string o = owner;
-            return !o.StartsWith("BepInEx", StringComparison.OrdinalIgnoreCase)
-                && !o.StartsWith("HarmonyX", StringComparison.OrdinalIgnoreCase)
-                && o.IndexOf("nomadmodmanager", StringComparison.OrdinalIgnoreCase) < 0
+            return !owner.StartsWith("BepInEx", StringComparison.OrdinalIgnoreCase)
+                && !owner.StartsWith("HarmonyX", StringComparison.OrdinalIgnoreCase)
+                && owner.IndexOf("nomadmodmanager", StringComparison.OrdinalIgnoreCase) < 0
                 // Compatibility shims don't need a note - and nothing can fix one anyway.
-                && o.IndexOf("unitycompat", StringComparison.OrdinalIgnoreCase) < 0
-                && o.IndexOf("bepinex5compat", StringComparison.OrdinalIgnoreCase) < 0
-                && o.IndexOf("bepinex6compat", StringComparison.OrdinalIgnoreCase) < 0;
+                && owner.IndexOf("unitycompat", StringComparison.OrdinalIgnoreCase) < 0
+                && owner.IndexOf("bepinex5compat", StringComparison.OrdinalIgnoreCase) < 0
+                && owner.IndexOf("bepinex6compat", StringComparison.OrdinalIgnoreCase) < 0;
         }
 
         private static bool Owns(ModEntry m, string owner)

@@ -131,11 +131,11 @@ namespace NomadModManager
             // The tool may also sit next to the game.
             Add(Paths.GameRootPath);
             // A Store install leaves its launcher under LocalAppData\Microsoft\WindowsApps.
-            var sfrag = System.IO.Path.Combine(local,
-                System.IO.Path.Combine("Microsoft", System.IO.Path.Combine("WindowsApps", "NomadModDownloader.exe")));
+            var storeExe = Path.Combine(local,
+                Path.Combine("Microsoft", Path.Combine("WindowsApps", "NomadModDownloader.exe")));
             // A Store launcher, when present, wins at once, before any folder is scanned or any
             // version compared.
-            if (local.Length > 0 && System.IO.File.Exists(sfrag)) return sfrag;
+            if (local.Length > 0 && File.Exists(storeExe)) return storeExe;
 
             string best = null; Version bestV = null;
             // A copy with no readable version ranks as 0.0. It is still picked when it is the only

@@ -197,7 +197,7 @@ sealed partial class ModsMenu
 			if (Btn(new Rect(tx, by, 112 * _s, 40 * _s), "Update", true)) InstallFromNexus(m.Id);
 		}
 		else if (_cat.IsInstalled(m.Id)) StatusText(new Rect(tx, by, 112 * _s, 40 * _s), "Installed", CGood);
-		else if (m.Id == 51) StatusText(new Rect(tx, by, 112 * _s, 40 * _s), "Installed", CGood);
+		else if (m.Id == Nexus.DownloaderModId) StatusText(new Rect(tx, by, 112 * _s, 40 * _s), "Installed", CGood);
 		else if (Btn(new Rect(tx, by, 112 * _s, 40 * _s), "Install", true)) InstallFromNexus(m.Id);
 
 		if (Btn(new Rect(tx + 120 * _s, by, 108 * _s, 40 * _s), "Details", false)) OpenDetails(m);
@@ -274,7 +274,7 @@ sealed partial class ModsMenu
 		{
 			// A requirement without a Nexus id (zero or below) never counts as installed, and it
 			// is never added to the missing list.
-			bool have = req.ModId > 0 && (_cat.IsInstalled(req.ModId) || req.ModId == 51);
+			bool have = req.ModId > 0 && (_cat.IsInstalled(req.ModId) || req.ModId == Nexus.DownloaderModId);
 			if (req.ModId > 0 && !have) missing.Add(req.ModId);
 			var row = new Rect(r.x, rx, left, 44 * _s);
 			Fill(row, CRow, 10 * _s);
@@ -297,7 +297,7 @@ sealed partial class ModsMenu
 		float bx = x, by = top + 70 * _s;
 		// Lays buttons out left to right, moving bx past each one. The order of the calls is the
 		// order on screen.
-		bool Btn3(string s, bool primary, float w)
+		bool NextBtn(string s, bool primary, float w)
 		{
 			var rr = new Rect(bx, by, w * _s, 42 * _s);
 			bool hit = Btn(rr, s, primary);
@@ -308,11 +308,11 @@ sealed partial class ModsMenu
 		var entry = _cat.Mods.FirstOrDefault(e => e.NexusId == m.Id);
 		if (entry != null && entry.UpdateAvailable && !entry.UpdateStaged)
 		{
-			if (Btn3("Update", true, 120)) InstallFromNexus(m.Id);
+			if (NextBtn("Update", true, 120)) InstallFromNexus(m.Id);
 		}
-		else if (_cat.IsInstalled(m.Id) || m.Id == 51)
+		else if (_cat.IsInstalled(m.Id) || m.Id == Nexus.DownloaderModId)
 			StatusText(new Rect(bx, by, 130 * _s, 42 * _s), "Installed", CGood);
-		else if (Btn3(missing.Count > 0 ? "Install with requirements" : "Install", true, missing.Count > 0 ? 270 : 120))
+		else if (NextBtn(missing.Count > 0 ? "Install with requirements" : "Install", true, missing.Count > 0 ? 270 : 120))
 		{
 			// Installing several mods at once needs a downloader that can queue; without one, only
 			// the mod itself is installed and its requirements keep their own Install buttons.
@@ -326,10 +326,10 @@ sealed partial class ModsMenu
 		// Keeps Page and Endorse in the same place whether the first slot shows a status or a
 		// short button.
 		if (bx < x + 140 * _s) bx = x + 140 * _s;
-		if (Btn3("Page", false, 92)) Application.OpenURL(m.PageUrl);
+		if (NextBtn("Page", false, 92)) Application.OpenURL(m.PageUrl);
 
 		// Endorsing asks for a Nexus login, so it goes through the downloader's window with the click marked.
-		if (Btn3("Endorse", false, 120))
+		if (NextBtn("Endorse", false, 120))
 		{
 			// Falls back to the web page when the downloader can't endorse or fails to open the
 			// mod.

@@ -59,7 +59,7 @@ internal sealed partial class ModsMenu
         // Empty names are dropped before grouping, so a list of only empty names falls back to the
         // placeholder.
         var distinct = names.Where(n => n.Length > 0).ToList();
-        if (distinct.Count == 0) return "Unknown author";
+        if (distinct.Count == 0) return ModCatalog.UnknownAuthor;
         // Sorts by count first and then by fewest capitals: ["ABC", "abc", "abc"] gives "abc", and
         // ["Abc", "abc"] also gives "abc" because it has no capitals.
         return distinct.GroupBy(n => n).OrderByDescending(g => g.Count())

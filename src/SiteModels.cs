@@ -60,7 +60,7 @@ namespace NomadModManager
         /// <summary>
         /// Pairs of strings kept in list order, so duplicate keys are allowed, unlike a dictionary.
         /// </summary>
-        public List<System.Collections.Generic.KeyValuePair<string, string>> Images = new List<System.Collections.Generic.KeyValuePair<string, string>>();
+        public List<KeyValuePair<string, string>> Images = new List<KeyValuePair<string, string>>();
     }
 
     /// <summary>One installed site mod, from the installed-mods index.</summary>

@@ -72,7 +72,7 @@ namespace NomadModManager
 
                     // A BepInEx 5 mod gets only the refresh checks and the compatibility-layer
                     // check. The GUID, dependency and game checks below never run for it.
-                    v.Reason = HotLoaderBe5Blocker(dll);
+                    v.Reason = Be5Blocker(dll);
                     v.CanLoad = v.Reason == null;
                     // An empty reason marks a loadable mod. Null is turned into empty so callers
                     // can show it without a null check.
@@ -267,7 +267,7 @@ namespace NomadModManager
             return refs.Contains("BepInEx") && !refs.Contains("BepInEx.Core");
         }
 
-        private static string HotLoaderBe5Blocker(string dll)
+        private static string Be5Blocker(string dll)
         {
             var blocker = RefreshBlocker(dll);
             if (blocker != null) return blocker;
@@ -299,7 +299,7 @@ namespace NomadModManager
                     // The checks run in this order, so the opt-out reason wins when several apply.
                     if (string.Equals(optIn, "false", StringComparison.OrdinalIgnoreCase))
                         return "The mod asks for a restart";
-                    // This uses OtherRuntime, while HotLoaderBe5Blocker uses OtherDict. Both must
+                    // This uses OtherRuntime, while Be5Blocker uses OtherDict. Both must
                     // find the layer for a BepInEx 5 refresh to pass.
                     if (IsBe5OnBe6(asm) && Bep.OtherRuntime() == null)
                         return "BepInEx 5 mod (BepInEx 5 Compatibility isn't running)";
@@ -505,9 +505,9 @@ namespace NomadModManager
 
             // All files are rewritten together so that references between them point to the new
             // names.
-            foreach (var items2 in Rewrite(items))
+            foreach (var rewritten in Rewrite(items))
             {
-                foreach (var t in items2.types)
+                foreach (var t in rewritten.types)
                 {
                     // The base type is taken from the compatibility runtime, since these plugins
                     // derive from BepInEx 5's class and not from the one this code uses.
@@ -524,7 +524,7 @@ namespace NomadModManager
                     if (info != null)
                     {
                         // Location holds the item's name, not its path.
-                        SetProp(info, "Location", items2.name); SetProp(info, "Instance", comp);
+                        SetProp(info, "Location", rewritten.name); SetProp(info, "Instance", comp);
                         // registered with the compatibility layer so it shows as running
                         if (dict != null && guid != null) dict[guid] = info;
                     }

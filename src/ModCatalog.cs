@@ -305,9 +305,9 @@ namespace NomadModManager
             foreach (var v in verdicts)
             {
                 // Inspect is cached by write time, so calling it twice costs one read. A Fresh
-                // verdict, or a DLL that references the game or has IL, goes through LoadFresh
-                // with itself as source. Anything else uses Load.
-                try { started.AddRange(v.Fresh || Inspect(v.Dll).referencesGame || Inspect(v.Dll).hasIL ? HotLoader.LoadFresh(new[] { (v.Dll, v.Dll) }) : HotLoader.Load(v)); _ranThisSession.Add(m.Full); _hotLoaded[v.Dll] = ""; }
+                // verdict, or a DLL that opts in to hot loading or is a BepInEx 5 mod, goes through
+                // LoadFresh with itself as source. Anything else uses Load.
+                try { started.AddRange(v.Fresh || Inspect(v.Dll).optIn || Inspect(v.Dll).be5 ? HotLoader.LoadFresh(new[] { (v.Dll, v.Dll) }) : HotLoader.Load(v)); _ranThisSession.Add(m.Full); _hotLoaded[v.Dll] = ""; }
                 catch (Exception ex)
                 {
                     var why = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
@@ -486,18 +486,18 @@ namespace NomadModManager
         ModEntry Find(ModEntry m) { return Mods.FirstOrDefault(x => x.Full.Equals(m.Full, StringComparison.OrdinalIgnoreCase)); }
 
         // Cached per file — the game thread asks this often
-        (bool exists, bool referencesGame, bool hasIL) Inspect(string dll)
+        (bool plugin, bool optIn, bool be5) Inspect(string dll)
         {
             DateTime t;
             try { t = File.GetLastWriteTimeUtc(dll); } catch { return (false, false, false); }
-            // Cached per file until its write time changes, and a failed time read counts as not
-            // existing.
-            if (_inspect.TryGetValue(dll, out var e) && e.time == t) return (e.exists, e.referencesGame, e.hasIL);
-            (bool exists, bool referencesGame, bool hasIL) r = HotLoader.Inspect(dll);
-            _inspect[dll] = (t, r.exists, r.referencesGame, r.hasIL);
+            // Cached per file until its write time changes, and a failed time read counts as no
+            // plugin.
+            if (_inspect.TryGetValue(dll, out var e) && e.time == t) return (e.plugin, e.optIn, e.be5);
+            (bool plugin, bool optIn, bool be5) r = HotLoader.Inspect(dll);
+            _inspect[dll] = (t, r.plugin, r.optIn, r.be5);
             return r;
         }
-        readonly Dictionary<string, (DateTime time, bool exists, bool referencesGame, bool hasIL)> _inspect = new Dictionary<string, (DateTime time, bool exists, bool referencesGame, bool hasIL)>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, (DateTime time, bool plugin, bool optIn, bool be5)> _inspect = new Dictionary<string, (DateTime time, bool plugin, bool optIn, bool be5)>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, Tuple<DateTime, string>> _blockers = new Dictionary<string, Tuple<DateTime, string>>(StringComparer.OrdinalIgnoreCase);
         string Blocker(string dll)
         {
@@ -526,11 +526,11 @@ namespace NomadModManager
             // started by something this code cannot stop.
             if (m.Guids.Any(g => !Bep.Plugins.ContainsKey(g) && (other == null || !other.Contains(g)))) return "started by another loader";
             var all = m.Dlls.Concat(m.OffDlls).ToList();
-            // Staged ".nmm-new" copies are checked too, so an update that would add game
-            // references is judged before it is swapped in.
+            // Staged ".nmm-new" copies are checked too, so an update is judged before it is
+            // swapped in.
             var staged = all.Select(d => d + ".nmm-new").Where(File.Exists).ToList();
-            var check = all.Concat(staged).Where(d => Inspect(d).exists).ToList();
-            // With nothing inspectable on disk, the mod is never treated as live-ready.
+            var check = all.Concat(staged).Where(d => Inspect(d).plugin).ToList();
+            // With no plugin file on disk, the mod is never treated as live-ready.
             if (check.Count == 0) return m.InUse ? "its files are in use" : "Support files only";
 
             if (stopping)
@@ -539,8 +539,8 @@ namespace NomadModManager
                 if (needed.Count > 0) return "needed by " + string.Join(", ", needed.ToArray());
             }
 
-            // Nothing but mods built for us, with nothing in their path — safe from anywhere
-            if (check.All(d => Inspect(d).referencesGame)) return null;
+            // Nothing but mods that opt in to hot loading — safe from anywhere
+            if (check.All(d => Inspect(d).optIn)) return null;
             // Callers that must act from any screen get AtMenu here, so it counts as blocked for
             // them.
             if (anywhereOnly) return AtMenu;
@@ -656,7 +656,7 @@ namespace NomadModManager
                     var staged = d + ".nmm-new";
                     // A staged new version is loaded in place of the current file when one exists.
                     var src = File.Exists(staged) ? staged : d;
-                    if (Inspect(src).exists) swaps.Add((d, src));
+                    if (Inspect(src).plugin) swaps.Add((d, src));
                 }
             }
             var started = new List<string>();

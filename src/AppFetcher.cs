@@ -33,7 +33,7 @@ namespace NomadModManager
             host.StartCoroutine(Run(done));
         }
 
-        private static global::System.Collections.IEnumerator Run(Action<bool, string> done)
+        private static System.Collections.IEnumerator Run(Action<bool, string> done)
         {
             Busy = true;
             Progress = 0f;
@@ -45,7 +45,7 @@ namespace NomadModManager
             using (check)
             {
                 check.SetRequestHeader("Accept", "application/vnd.github+json");
-                check.SetRequestHeader("User-Agent", "NomadModManager/1.4.10");
+                check.SetRequestHeader("User-Agent", "NomadModManager/" + ModManagerPlugin.Version);
                 check.timeout = 30;
                 yield return check.SendWebRequest();
                 if (check.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
@@ -86,7 +86,7 @@ namespace NomadModManager
             using (get)
             {
                 get.downloadHandler = new UnityEngine.Networking.DownloadHandlerFile(tmp, false);
-                get.SetRequestHeader("User-Agent", "NomadModManager/1.4.10");
+                get.SetRequestHeader("User-Agent", "NomadModManager/" + ModManagerPlugin.Version);
                 var send = get.SendWebRequest();
                 while (!send.isDone)
                 {

@@ -170,7 +170,7 @@ namespace NomadModManager
                 req.downloadHandler = new DownloadHandlerBuffer();
                 req.SetRequestHeader("Content-Type", "application/json");
                 req.SetRequestHeader("Application-Name", "NomadModManager");
-                req.SetRequestHeader("Application-Version", "1.4.10");
+                req.SetRequestHeader("Application-Version", ModManagerPlugin.Version);
                 req.timeout = 20;
                 yield return req.SendWebRequest();
                 if (req.result != UnityWebRequest.Result.Success) { fail("Couldn't reach Nexus Mods (" + req.error + ")"); yield break; }
@@ -273,7 +273,7 @@ namespace NomadModManager
             // without "=value", is dropped and its text kept.
             s = Regex.Replace(s, @"\[/?[a-zA-Z]+(=[^\]]*)?\]", "");
             s = Regex.Replace(s, @"<[^>]+>", "");
-            System.Collections.Generic.List<string> lines = s.Split('\n').Select(l => l.Trim()).ToList();
+            List<string> lines = s.Split('\n').Select(l => l.Trim()).ToList();
             StringBuilder outp = new StringBuilder();
             int blanks = 0;
             foreach (string line in lines)

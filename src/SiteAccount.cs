@@ -30,10 +30,6 @@ using Version = SemanticVersioning.Version;
 
 namespace NomadModManager
 {
-    // ---------------------------------------------------------------
-    //  Mod Downloader
-    // ---------------------------------------------------------------
-
     // The player's account on the mods website, kept in account.json. It
     // signs requests bound for the site and tracks waiting notifications.
     internal static class SiteAccount

@@ -45,15 +45,13 @@ namespace NomadModManager {
                 string.Format("Update all ({0})", updates.Count), active: true)) {
                 // Community-site updates install by id; a mod whose update comes under another id
                 // gets its old copy removed once the new one is in. Nexus updates go separately.
-                var gb    = updates.Where(m => m.UpdateFrom == Community.HostName && m.SiteId == 0 && m.AltSiteId > 0).ToList();
-                foreach (var old in gb) { // close over each mod
-                    // This copy is what the lambda captures, so each callback removes its own mod.
-                    ModEntry o = old;
+                var altCopies = updates.Where(m => m.UpdateFrom == Community.HostName && m.SiteId == 0 && m.AltSiteId > 0).ToList();
+                foreach (var old in altCopies) {
                     // The removal is keyed by the alternate id under which the new copy arrives.
                     // It runs after that install finishes, so the old copy stays in place if the
                     // install never happens. A second mod with the same AltSiteId would overwrite
                     // the earlier callback.
-                    _afterSiteInstall[o.AltSiteId] = () => RemoveOldCopy(o);
+                    _afterSiteInstall[old.AltSiteId] = () => RemoveOldCopy(old);
                 }
                 // A mod without a SiteId falls back to its AltSiteId. Ids that are still 0 are
                 // dropped, so the install gets only positive ids.
@@ -86,9 +84,9 @@ namespace NomadModManager {
             // Authors are grouped without regard to case, so "Foo" and "foo" share a group.
             // AuthorName picks the label from the spellings that occur. A mod with an empty author
             // goes under "Unknown author".
-            var groups = mods.GroupBy(m => (m.Author.Length > 0 ? m.Author : "Unknown author").ToLowerInvariant())
+            var groups = mods.GroupBy(m => (m.Author.Length > 0 ? m.Author : ModCatalog.UnknownAuthor).ToLowerInvariant())
                 .Select(g => (name: AuthorName(g.Select(m => m.Author).ToList()), mods: g.ToList()))
-                .OrderBy(g => g.name == "Unknown author" ? 1 : 0)     // Unknown author's group goes last in this order
+                .OrderBy(g => g.name == ModCatalog.UnknownAuthor ? 1 : 0)     // Unknown author's group goes last in this order
                 .ThenBy(g => g.name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
@@ -146,7 +144,7 @@ namespace NomadModManager {
         private List<StartupProblem> ProblemsOf(ModEntry m) {
             // A cached entry is used until its expiry time passes. The key is m.Rel, so two
             // entries with the same Rel share one result.
-            if (_problems.TryGetValue(m.Rel, out var hit) && Time.unscaledTime < hit.Item1) return hit.Item2;
+            if (_problems.TryGetValue(m.Rel, out var hit) && Time.unscaledTime < hit.at) return hit.list;
             List<StartupProblem> probs;
             // The manager's own entry never reports problems. A log lookup that throws counts as
             // no problems, so the list keeps drawing.
@@ -179,7 +177,7 @@ namespace NomadModManager {
 
         /// <summary>Whether this mod has any settings, cached for a few seconds.</summary>
         private bool HasSettings(ModEntry m) {
-            if (_hasSettings.TryGetValue(m.Rel, out var hit) && Time.unscaledTime < hit.Item1) return hit.Item2;
+            if (_hasSettings.TryGetValue(m.Rel, out var hit) && Time.unscaledTime < hit.at) return hit.has;
             bool yes;
             try { yes = ModSettings.Has(m); } catch { yes = false; }
             // This cache holds for 5 seconds, and CloseSettings clears it early.

@@ -224,9 +224,8 @@ internal sealed partial class ModsMenu
         // Refresh before reading ReloadItems and RestartItems, so the toast reflects the new
         // state.
         _cat.Refresh();
-        var ql = _cat.RestartItems;
         Toast(changed == 0 ? "\"" + p.Name + "\" was already in use."
-            : "Switched to \"" + p.Name + "\"" + (_cat.ReloadItems > 0 ? " — press Reload to apply." : ql > 0 ? " — some changes apply when you restart." : "."), true);
+            : "Switched to \"" + p.Name + "\"" + (_cat.ReloadItems > 0 ? " — press Reload to apply." : _cat.RestartItems > 0 ? " — some changes apply when you restart." : "."), true);
         // Missing mods without a Nexus id can't be requested, and they are dropped silently.
         var missingIds = missing.Where(x => x.NexusId > 0).Select(x => x.NexusId).ToList();
         if (missingIds.Count > 0) InstallMany(missingIds,
@@ -492,10 +491,10 @@ internal sealed partial class ModsMenu
             Lbl(new Rect(row.x + 20 * _s, row.y, 120 * _s, row.height), what, Tint(_bold, m.LiveLater || ModCatalog.IsHotReady(m) ? CAccent : CWarn));
             Lbl(new Rect(row.x + 140 * _s, row.y, row.width - 280 * _s, row.height),
                 m.Name + (what == "Start" && m.Note.Length > 0 ? "  —  " + m.Note : ""), _body);
-            var bx = new Rect(row.xMax - 104 * _s, row.y + 11 * _s, 90 * _s, 40 * _s);
-            if (m.State == ModState.WillRemove) { if (Btn(bx, "Undo")) _cat.UndoRemove(m); }
-            else if (m.State == ModState.WillDisable) { if (Btn(bx, "Undo")) _cat.Enable(m); }
-            else if (m.State == ModState.WillEnable) { if (Btn(bx, "Undo")) _cat.Disable(m); }
+            var undo = new Rect(row.xMax - 104 * _s, row.y + 11 * _s, 90 * _s, 40 * _s);
+            if (m.State == ModState.WillRemove) { if (Btn(undo, "Undo")) _cat.UndoRemove(m); }
+            else if (m.State == ModState.WillDisable) { if (Btn(undo, "Undo")) _cat.Enable(m); }
+            else if (m.State == ModState.WillEnable) { if (Btn(undo, "Undo")) _cat.Disable(m); }
             y += 70 * _s;
             // The list stops early to leave room for the action buttons. Any rows that don't fit
             // are not drawn.

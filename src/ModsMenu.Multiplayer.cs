@@ -456,7 +456,7 @@ namespace NomadModManager
             bool hover = r.Contains(Event.current.mousePosition);
             // The Input System can throw when no device or backend is available, so failure counts
             // as not held.
-            bool pressed = hover && Input_MouseHeld();
+            bool pressed = hover && MouseHeld();
             Color bg;
             Color fg;
             if (primary || active)
@@ -474,9 +474,9 @@ namespace NomadModManager
             return Hit(r);
         }
 
-        private static bool Input_MouseHeld()
+        private static bool MouseHeld()
         {
-            try { return UnityEngine.InputSystem.Mouse.current?.leftButton.isPressed ?? false; }
+            try { return Mouse.current?.leftButton.isPressed ?? false; }
             catch { return false; }
         }
     }

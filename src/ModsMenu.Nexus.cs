@@ -48,7 +48,7 @@ sealed partial class ModsMenu
 		// Search on the left, the sort buttons on the right.
 		float top = r.y + 70 * _s;
 		float sortW = 118 * _s;
-		Rect search = new(r.x, top, r.width - 4 * (sortW + 8 * _s) - 118 * _s, 42 * _s);
+		Rect search = new(r.x, top, r.width - Nexus.SortNames.Length * (sortW + 8 * _s) - 118 * _s, 42 * _s);
 		Fill(search, CField, 11 * _s);
 		string caret = Time.unscaledTime % 1f < 0.5f ? "|" : " ";
 		Lbl(new Rect(search.x + 16 * _s, search.y, search.width - 56 * _s, search.height),
@@ -56,9 +56,9 @@ sealed partial class ModsMenu
 		// X clears what was typed.
 		if (_search.Length > 0)
 		{
-			var x = new Rect(search.xMax - 38 * _s, search.y + 7 * _s, 28 * _s, 28 * _s);
-			Lbl(x, "×", Center(_bold, x.Contains(Event.current.mousePosition) ? CAccent : CMuted));
-			if (Hit(x)) { _search = ""; RunSearch(); }
+			var clear = new Rect(search.xMax - 38 * _s, search.y + 7 * _s, 28 * _s, 28 * _s);
+			Lbl(clear, "×", Center(_bold, clear.Contains(Event.current.mousePosition) ? CAccent : CMuted));
+			if (Hit(clear)) { _search = ""; RunSearch(); }
 		}
 		// Enter is consumed here, so one key press starts one search, not one per frame.
 		if (Btn(new Rect(search.xMax + 8 * _s, top, 102 * _s, 42 * _s), "Search", true) || _enterPressed)
@@ -142,11 +142,10 @@ sealed partial class ModsMenu
 		// Rounds up so a last, partly filled row still counts: 5 mods in 2 columns gives (5 + 1) /
 		// 2 = 3 rows.
 		int rows = (visible.Count + columns - 1) / columns;
-		bool more = _moreOnNexus;
 		// The content height is whole rows of 192 units each, plus room for the Load more button
 		// when the site reports more results. With 5 mods in 2 columns that is 3 rows, or 576
 		// units at scale 1.
-		var scroll = BeginScroll(list, rows * 192f * _s + (more ? 64 * _s : 0));
+		var scroll = BeginScroll(list, rows * 192f * _s + (_moreOnNexus ? 64 * _s : 0));
 		for (int i = 0; i < visible.Count; i++)
 		{
 			var card = new Rect((i % columns) * (cardW + 14 * _s), scroll.y + (i / columns) * 192f * _s, cardW, 178 * _s);
@@ -156,7 +155,7 @@ sealed partial class ModsMenu
 			if (card.yMax < -50 || card.y > list.height + 50) continue;
 			NexusCard(card, visible[i]);
 		}
-		if (more)
+		if (_moreOnNexus)
 		{
 			if (Btn(new Rect((scroll.width - 220 * _s) / 2, scroll.y + rows * 192f * _s + 10 * _s, 220 * _s, 42 * _s), _loading ? "Loading…" : "Load more", false)) RunSearch(loadMore: true);
 		}
@@ -264,10 +263,10 @@ sealed partial class ModsMenu
 		if (d.Images.Count > 0 && Hit(pic)) { _nexusDetailTab = 1; _nexusViewer = 0; _scrollY = 0; }   // click the picture to see them all
 
 		// What the mod needs. Missing ones can be installed from here.
-		float rx = pic.yMax + 20 * _s;
-		Lbl(new Rect(r.x, rx, left, 28 * _s), "Requirements", Tint(_bold, CAccent));
-		rx += 34 * _s;
-		if (d.Requirements.Count == 0) { Lbl(new Rect(r.x, rx, left, 24 * _s), "Just BepInEx (Nomad Mod Downloader sets it up).", Tint(_small, CMuted)); rx += 30 * _s; }
+		float ry = pic.yMax + 20 * _s;
+		Lbl(new Rect(r.x, ry, left, 28 * _s), "Requirements", Tint(_bold, CAccent));
+		ry += 34 * _s;
+		if (d.Requirements.Count == 0) { Lbl(new Rect(r.x, ry, left, 24 * _s), "Just BepInEx (Nomad Mod Downloader sets it up).", Tint(_small, CMuted)); ry += 30 * _s; }
 		var missing = new List<int>();
 		// At most eight requirements are listed, so only those eight can be collected as missing.
 		foreach (var req in d.Requirements.Take(8))
@@ -276,14 +275,14 @@ sealed partial class ModsMenu
 			// is never added to the missing list.
 			bool have = req.ModId > 0 && (_cat.IsInstalled(req.ModId) || req.ModId == Nexus.DownloaderModId);
 			if (req.ModId > 0 && !have) missing.Add(req.ModId);
-			var row = new Rect(r.x, rx, left, 44 * _s);
+			var row = new Rect(r.x, ry, left, 44 * _s);
 			Fill(row, CRow, 10 * _s);
 			StatusText(new Rect(row.x + 14 * _s, row.y, 30 * _s, row.height), "", have ? CGood : req.ModId > 0 ? CWarn : CMuted);
 			Lbl(new Rect(row.x + 34 * _s, row.y, row.width - 180 * _s, row.height), req.Name + (req.External ? "  (outside Nexus)" : ""), _body);
 			if (have) Lbl(new Rect(row.xMax - 130 * _s, row.y, 120 * _s, row.height), "Installed", Tint(_smallBold, CGood));
 			else if (req.ModId > 0 && Btn(new Rect(row.xMax - 118 * _s, row.y + 4 * _s, 110 * _s, 36 * _s), "Install", true)) InstallFromNexus(req.ModId);
 			else if (req.ModId == 0 && req.Url.Length > 0 && Btn(new Rect(row.xMax - 118 * _s, row.y + 4 * _s, 110 * _s, 36 * _s), "Open", false)) Application.OpenURL(req.Url);
-			rx += 50 * _s;
+			ry += 50 * _s;
 		}
 
 		// What it is, and the actions beside it.
@@ -348,7 +347,7 @@ sealed partial class ModsMenu
 			if (Btn(new Rect(tx, ty, w, 36 * _s), tabs[i], false, _nexusDetailTab == i)) { _nexusDetailTab = i; _nexusViewer = -1; _scrollY = 0; }
 			tx += w + 8 * _s;
 		}
-		if (_nexusDetailTab == 1) { if (Btn(new Rect(r.xMax - 190 * _s, ty, 190 * _s, 36 * _s), "More on Nexus", false)) Application.OpenURL(string.Format("https://www.nexusmods.com/{0}/mods/{1}?tab=images", "nomaddrive", m.Id)); }
+		if (_nexusDetailTab == 1) { if (Btn(new Rect(r.xMax - 190 * _s, ty, 190 * _s, 36 * _s), "More on Nexus", false)) Application.OpenURL(string.Format("https://www.nexusmods.com/{0}/mods/{1}?tab=images", Nexus.GameDomain, m.Id)); }
 
 		if (_nexusDetailTab == 1) { DrawImages(new Rect(x, ty + 48 * _s, wrap, r.yMax - ty - 48 * _s), d.Images, ref _nexusViewer); return; }
 
@@ -390,11 +389,11 @@ sealed partial class ModsMenu
 				Lbl(new Rect(row.x + 16 * _s, row.y + 34 * _s, row.width - 220 * _s, 22 * _s), string.Format("{0}  ·  {1:d MMM yyyy}", kind, f.Date) + (f.Size > 0 ? string.Format("  ·  {0:0.#} MB", f.Size / 1048576f) : ""), Tint(_small, f.IsCurrent ? CMuted : CWarn));
 				string ft = FileText(f);
 				if (ft.Length > 0) Lbl(new Rect(row.x + 16 * _s, row.y + 60 * _s, row.width - 220 * _s, row.height - 64 * _s), ft, _wrapSmall);
-				var del = new Rect(row.xMax - 196 * _s, row.y + 12 * _s, 182 * _s, 40 * _s);
+				var install = new Rect(row.xMax - 196 * _s, row.y + 12 * _s, 182 * _s, 40 * _s);
 				// A downloader that can queue installs any single file; otherwise only the current
 				// file gets a button, and it installs the mod as a whole.
-				if (Downloader.CanQueue) { if (Btn(del, "Install this one", f.IsCurrent)) InstallFile(m.Id, f.Id); }
-				else if (f.IsCurrent && Btn(del, "Install", true)) InstallFromNexus(m.Id);
+				if (Downloader.CanQueue) { if (Btn(install, "Install this one", f.IsCurrent)) InstallFile(m.Id, f.Id); }
+				else if (f.IsCurrent && Btn(install, "Install", true)) InstallFromNexus(m.Id);
 			}
 			cy += rows[i] + 10 * _s;
 		}
@@ -416,8 +415,8 @@ sealed partial class ModsMenu
 	void OpenStore()
 	{
 		// Try the Store app itself on the product, and fall back to the website if that link ever stops working.
-		try { Application.OpenURL("ms-windows-store://pdp/?productid=STORE_PRODUCT_ID"); Toast("Opening Nomad Mod Downloader in the Microsoft Store…", true); }
-		catch { Application.OpenURL("https://apps.microsoft.com/detail/STORE_PRODUCT_ID"); }
+		try { Application.OpenURL(AppFetcher.StoreLink); Toast("Opening Nomad Mod Downloader in the Microsoft Store…", true); }
+		catch { Application.OpenURL(AppFetcher.StorePage); }
 	}
 
 	void GetDownloader()
@@ -495,7 +494,7 @@ sealed partial class ModsMenu
 			return;
 		}
 		// No downloader, or it went away — the page is the fallback and says what to do.
-		Application.OpenURL(string.Format("https://www.nexusmods.com/{0}/mods/{1}?tab=files", "nomaddrive", modId));
+		Application.OpenURL(string.Format("https://www.nexusmods.com/{0}/mods/{1}?tab=files", Nexus.GameDomain, modId));
 		Toast("Opened the mod on Nexus. Press Get the downloader above to install with one click.", false);
 	}
 }

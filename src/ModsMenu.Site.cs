@@ -61,7 +61,7 @@ namespace NomadModManager
             Rect dr = new Rect(r.center.x - w / 2f, r.center.y - h / 2f, w, h);
             // A sprite that covers its whole texture is drawn directly; only atlas sprites need
             // the cropping group below.
-            if (Mathf.Approximately(tr.width, (float)t.width) && Mathf.Approximately(tr.height, (float)t.height))
+            if (Mathf.Approximately(tr.width, t.width) && Mathf.Approximately(tr.height, t.height))
             {
                 GUI.DrawTexture(dr, t, ScaleMode.StretchToFill, true);
                 return;
@@ -609,15 +609,15 @@ namespace NomadModManager
             Rect view = BeginScroll(area, rows * (ch + 14f * _s) + (more ? 64f * _s : 0f));
             for (int i = 0; i < _siteResults.Count; i++)
             {
-                Rect score = new Rect(i % cols * (gw + 14f * _s), view.y + i / cols * (ch + 14f * _s), gw, ch);
+                Rect card = new Rect(i % cols * (gw + 14f * _s), view.y + i / cols * (ch + 14f * _s), gw, ch);
                 // Cards well outside the visible area are skipped, so long lists only draw what
                 // can be seen.
-                if (score.yMax < -50f || score.y > area.height + 50f)
+                if (card.yMax < -50f || card.y > area.height + 50f)
                 {
                     continue;
                 }
 
-                SiteCard(score, _siteResults[i]);
+                SiteCard(card, _siteResults[i]);
             }
 
             if (more && Btn(new Rect((view.width - 220f * _s) / 2f, view.y + rows * (ch + 14f * _s) + 10f * _s,

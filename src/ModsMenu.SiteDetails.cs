@@ -134,10 +134,10 @@ namespace NomadModManager
                         // Asks for the opposite of the current state; the reply's state and count
                         // are what get shown, not this guess.
                         bool on = !d.Endorsed;
-                        _host.StartCoroutine(SiteAccount.Endorse(m.Id, on, (ok2, nowOn, count, err2) =>
+                        _host.StartCoroutine(SiteAccount.Endorse(m.Id, on, (ok, nowOn, count, err) =>
                         {
                             _siteEndorsing = 0;
-                            if (!ok2) { Toast(err2, false); return; }
+                            if (!ok) { Toast(err, false); return; }
                             // d and m are the objects captured when the click happened; if another
                             // page is open by then, only those objects change.
                             d.Endorsed = nowOn; m.Endorsements = count;
@@ -195,7 +195,7 @@ namespace NomadModManager
                     Lbl(new Rect(vr.x + 16f * _s, vr.y + 8f * _s, vr.width - 220f * _s, 26f * _s), "v" + v.Version.TrimStart('v', 'V') + (i == 0 ? "   (latest)" : "") + (has ? "   · installed" : ""), Tint(_bold, has ? CGood : CText));
                     // Created is seconds since the Unix epoch in UTC, shown as a local date; for
                     // example 86400 is 2 Jan 1970 UTC.
-                    var ut = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); ut = ut.AddSeconds(v.Created); DateTime ld = ut.ToLocalTime();
+                    DateTime ld = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(v.Created).ToLocalTime();
                     // Size is in bytes; 1048576 bytes make one MB, so 5242880 shows as 5 MB.
                     Lbl(new Rect(vr.x + 16f * _s, vr.y + 34f * _s, vr.width - 220f * _s, 22f * _s), $"{v.File}  ·  {ld:d MMM yyyy}  ·  {v.Size / 1048576f:0.##} MB", Tint(_small, CMuted));
                     if (v.Changelog.Length > 0) Lbl(new Rect(vr.x + 16f * _s, vr.y + 60f * _s, vr.width - 220f * _s, vr.height - 64f * _s), PlainText(v.Changelog), _wrapSmall);
@@ -341,6 +341,6 @@ namespace NomadModManager
             CGood = Hex(0x34B524), CWarn = Hex(0xF2B240), CBad = Hex(0xF06A5A), CInk = Hex(0x1E2230);
 
         // The order in which the tabs are drawn.
-        private static readonly int[] TabOrder = { 6, 1, 0, 3, 4, 2, 5 };
+        private static readonly int[] TabOrder = { TabSite, TabBrowse, TabInstalled, TabProfiles, TabMultiplayer, TabChanges, TabActivity };
     }
 }

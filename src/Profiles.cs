@@ -75,10 +75,10 @@ namespace NomadModManager
             {
                 // Mods already marked for removal are neither enabled nor disabled by a profile.
                 if (m.IsSelf || m.State == ModState.WillRemove) continue;
-                bool on  = IsOn(m);
-                bool won = want.Contains(m.Rel);
-                if (won && !on)  { cat.Enable(m);  changed++; }
-                else if (!won && on)
+                bool on = IsOn(m);
+                bool wanted = want.Contains(m.Rel);
+                if (wanted && !on)  { cat.Enable(m);  changed++; }
+                else if (!wanted && on)
                 {
                     // Library entries are left as they are.
                     if (m.State == ModState.Library) continue;
